@@ -1,0 +1,47 @@
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Data.Sqlite;
+using eZajednica.Data;
+
+namespace eZajednica.Services;
+
+public static class SystemSettingsService
+{
+    public static string Get(string key, string fallback = "") => Convert.ToString(Database.Scalar("SELECT value FROM system_settings WHERE key=$k", new SqliteParameter("$k", key))) is { Length: > 0 } value ? value : fallback;
+    public static int GetInt(string key, int fallback = 0) => int.TryParse(Get(key), out var value) ? value : fallback;
+    public static bool GetBool(string key, bool fallback = false) => string.IsNullOrWhiteSpace(Get(key)) ? fallback : Get(key) is "1" or "true" or "True";
+    public static void Set(string key, string value) => Database.Execute("INSERT INTO system_settings(key,value) VALUES($k,$v) ON CONFLICT(key) DO UPDATE SET value=$v",
+        new SqliteParameter("$k", key), new SqliteParameter("$v", value ?? ""));
+
+    public static string GetSecret(string key)
+    {
+        var value = Get(key);
+        if (string.IsNullOrWhiteSpace(value)) return "";
+        try { return Decrypt(value); }
+        catch { return ""; }
+    }
+
+    public static void SetSecret(string key, string value)
+        => Set(key, string.IsNullOrEmpty(value) ? "" : Encrypt(value));
+
+    private static byte[] Key()
+        => SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserName + "|TorraNex-eZajednica"));
+
+    private static string Encrypt(string text)
+    {
+        using var aes = Aes.Create(); aes.Key = Key(); aes.GenerateIV();
+        using var enc = aes.CreateEncryptor();
+        var data = Encoding.UTF8.GetBytes(text);
+        var cipher = enc.TransformFinalBlock(data, 0, data.Length);
+        return Convert.ToBase64String(aes.IV.Concat(cipher).ToArray());
+    }
+
+    private static string Decrypt(string text)
+    {
+        var full = Convert.FromBase64String(text);
+        using var aes = Aes.Create(); aes.Key = Key(); aes.IV = full.Take(16).ToArray();
+        using var dec = aes.CreateDecryptor();
+        var data = dec.TransformFinalBlock(full, 16, full.Length - 16);
+        return Encoding.UTF8.GetString(data);
+    }
+}
