@@ -24,7 +24,7 @@ public sealed class CalendarView:UserControl
  long SourceId()=>grid.CurrentRow==null?0:Convert.ToInt64(grid.CurrentRow.Cells["source_id"].Value??0);string Source()=>Convert.ToString(grid.CurrentRow?.Cells["Izvor"].Value)??"";
  void EditSelected(){if(Source()=="Ručni događaj")EditEvent(SourceId());else OpenSource();}
  void DeleteSelected(){if(Source()!="Ručni događaj"){MessageBox.Show("Automatski događaj se briše ili menja u izvornom modulu.");return;}long id=SourceId();if(id>0&&Ui.ConfirmDelete()){Database.Execute("DELETE FROM calendar_events WHERE id=$id",new SqliteParameter("$id",id));LoadData();}}
- void OpenSource(){long id=SourceId();if(id<=0)return;string src=Source();Form? f=src=="Ručni događaj"?new CalendarEventForm(id):src=="Ugovor"?new ContractRegistryForm(id,0):src=="Ulazni račun"?new InvoiceForm(id):src=="Plan održavanja"?new MaintenanceForm(id):src=="Skupština"?new MeetingWorkspaceForm(id):null;if(f!=null){using(f)if(Ui.ShowDialogCentered(f,FindForm())==DialogResult.OK)LoadData();}}
+ void OpenSource(){long id=SourceId();if(id<=0)return;string src=Source();Form? f=src=="Ručni događaj"?new CalendarEventForm(id):src=="Ugovor"?new ContractRegistryForm(id,0):src=="Ulazni račun"?new InvoiceForm(id):src=="Plan održavanja"?new MaintenanceForm(id):src=="Skupština"?new MeetingWorkspaceForm(id):(Form?)null;if(f!=null){using(f)if(Ui.ShowDialogCentered(f,FindForm())==DialogResult.OK)LoadData();}}
  void EditEvent(long id){using var f=new CalendarEventForm(id);if(Ui.ShowDialogCentered(f,FindForm())==DialogResult.OK)LoadData();}
 }
 public sealed class CalendarEventForm:Form

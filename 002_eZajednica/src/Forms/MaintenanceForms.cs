@@ -1,5 +1,4 @@
 using eZajednica.Data;
-using eZajednica.Documents;
 using Microsoft.Data.Sqlite;
 using System.Data;
 namespace eZajednica.Forms;

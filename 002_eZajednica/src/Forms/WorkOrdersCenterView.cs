@@ -45,7 +45,7 @@ ORDER BY CASE s.priority WHEN 'Hitno' THEN 1 WHEN 'Visok' THEN 2 ELSE 3 END,s.re
     private void Delete(object? s, EventArgs e)
     {
         long id=Ui.SelectedId(grid);
-        if(id>0 && Ui.ConfirmDelete()){Database.Execute("DELETE FROM service_requests WHERE id=$id",new("$id",id));LoadData();}
+        if(id>0 && Ui.ConfirmDelete()){Database.Execute("DELETE FROM service_requests WHERE id=$id",new Microsoft.Data.Sqlite.SqliteParameter("$id",id));LoadData();}
     }
 }
 
@@ -80,7 +80,7 @@ public sealed class WorkOrderForm : Form
     }
     private void LoadRecord()
     {
-        var t=Database.Query("SELECT * FROM service_requests WHERE id=$id",new("$id",id));
+        var t=Database.Query("SELECT * FROM service_requests WHERE id=$id",new Microsoft.Data.Sqlite.SqliteParameter("$id",id));
         if(t.Rows.Count==0)return; var r=t.Rows[0];
         building.SelectedId=Convert.ToInt64(r["building_id"]); reported.Value=DateTime.TryParse(r["reported_at"].ToString(),out var d)?d:DateTime.Today;
         title.Text=r["title"].ToString()!; category.Text=r["category"].ToString()!; priority.Text=r["priority"].ToString()!; status.Text=r["status"].ToString()!;
@@ -91,7 +91,7 @@ public sealed class WorkOrderForm : Form
     private void Save(object? s,EventArgs e)
     {
         if(building.SelectedId==0||string.IsNullOrWhiteSpace(title.Text)){MessageBox.Show("Zgrada i naslov su obavezni.");return;}
-        var oldStatus=id>0?Database.Scalar("SELECT status FROM service_requests WHERE id=$id",new("$id",id))?.ToString():null;
+        var oldStatus=id>0?Database.Scalar("SELECT status FROM service_requests WHERE id=$id",new Microsoft.Data.Sqlite.SqliteParameter("$id",id))?.ToString():null;
         var p=new Microsoft.Data.Sqlite.SqliteParameter[]{new("$b",building.SelectedId),new("$r",reported.Value.ToString("yyyy-MM-dd")),new("$c",category.Text),new("$p",priority.Text),new("$s",status.Text),new("$t",title.Text.Trim()),new("$d",description.Text.Trim()),new("$rb",reportedBy.Text.Trim()),new("$a",assigned.Text.Trim()),new("$due",due.Checked?due.Value.ToString("yyyy-MM-dd"):DBNull.Value),new("$res",resolution.Text.Trim()),new("$cost",cost.Value),new("$closed",(status.Text=="Završeno"||status.Text=="Zatvoreno")?DateTime.Today.ToString("yyyy-MM-dd"):DBNull.Value)};
         if(id==0)
         {
@@ -108,8 +108,8 @@ public sealed class WorkOrderForm : Form
     private void LoadChildren()
     {
         if(id==0){history.DataSource=null;attachments.DataSource=null;return;}
-        history.DataSource=Database.Query("SELECT id,created_at AS Datum,status AS Status,comment AS Beleška,user_name AS Korisnik FROM service_request_history WHERE service_request_id=$id ORDER BY created_at DESC,id DESC",new("$id",id));
-        attachments.DataSource=Database.Query("SELECT id,file_name AS Naziv,category AS Kategorija,created_at AS Dodato,file_path AS Putanja FROM service_request_attachments WHERE service_request_id=$id ORDER BY created_at DESC",new("$id",id));
+        history.DataSource=Database.Query("SELECT id,created_at AS Datum,status AS Status,comment AS Beleška,user_name AS Korisnik FROM service_request_history WHERE service_request_id=$id ORDER BY created_at DESC,id DESC",new Microsoft.Data.Sqlite.SqliteParameter("$id",id));
+        attachments.DataSource=Database.Query("SELECT id,file_name AS Naziv,category AS Kategorija,created_at AS Dodato,file_path AS Putanja FROM service_request_attachments WHERE service_request_id=$id ORDER BY created_at DESC",new Microsoft.Data.Sqlite.SqliteParameter("$id",id));
         Ui.HideId(history);Ui.HideId(attachments);
     }
     private void EnsureSaved(){if(id==0)Save(null,EventArgs.Empty);}
@@ -145,14 +145,14 @@ public sealed class WorkOrderForm : Form
     private void OpenAttachment(object? s,EventArgs e)
     {
         long aid=Ui.SelectedId(attachments);if(aid==0)return;
-        var p=Database.Scalar("SELECT file_path FROM service_request_attachments WHERE id=$id",new("$id",aid))?.ToString();
+        var p=Database.Scalar("SELECT file_path FROM service_request_attachments WHERE id=$id",new Microsoft.Data.Sqlite.SqliteParameter("$id",aid))?.ToString();
         if(!string.IsNullOrWhiteSpace(p)&&File.Exists(p))System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(p){UseShellExecute=true});
     }
     private void DeleteAttachment(object? s,EventArgs e)
     {
         long aid=Ui.SelectedId(attachments);if(aid==0||!Ui.ConfirmDelete())return;
-        var path=Database.Scalar("SELECT file_path FROM service_request_attachments WHERE id=$id",new("$id",aid))?.ToString();
-        Database.Execute("DELETE FROM service_request_attachments WHERE id=$id",new("$id",aid));
+        var path=Database.Scalar("SELECT file_path FROM service_request_attachments WHERE id=$id",new Microsoft.Data.Sqlite.SqliteParameter("$id",aid))?.ToString();
+        Database.Execute("DELETE FROM service_request_attachments WHERE id=$id",new Microsoft.Data.Sqlite.SqliteParameter("$id",aid));
         if(!string.IsNullOrWhiteSpace(path)&&File.Exists(path))try{File.Delete(path);}catch{}
         LoadChildren();
     }
@@ -166,7 +166,7 @@ internal sealed class QuickStatusForm : Form
     public QuickStatusForm(long id)
     {
         this.id=id;Text="Promena statusa";Width=560;Height=330;Ui.ApplyForm(this);
-        status.Text=Database.Scalar("SELECT status FROM service_requests WHERE id=$id",new("$id",id))?.ToString();
+        status.Text=Database.Scalar("SELECT status FROM service_requests WHERE id=$id",new Microsoft.Data.Sqlite.SqliteParameter("$id",id))?.ToString();
         var t=Ui.FormTable();Ui.Row(t,"Novi status",status);Ui.Row(t,"Beleška",comment);
         t.Controls.Add(Ui.Button("Sačuvaj",Save,120,true),1,t.RowCount++);Controls.Add(t);
     }

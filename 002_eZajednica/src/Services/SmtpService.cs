@@ -30,7 +30,7 @@ public static class SmtpService
         if (!string.IsNullOrWhiteSpace(replyTo)) message.ReplyToList.Add(replyTo);
         var bcc = SystemSettingsService.Get("smtp_bcc");
         if (!string.IsNullOrWhiteSpace(bcc)) message.Bcc.Add(bcc);
-        foreach (var r in recipients.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) message.To.Add(r);
+        foreach (var r in recipients.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0)) message.To.Add(r);
         client.Send(message);
     }
 }

@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Data.Sqlite;
-using eZajednica.Models;
 
 namespace eZajednica.Data
 {
     public static class DatabaseExtensions
     {
-        public static void ExecuteBatch(
+        public static void ExecuteBatch(params (string Sql, SqliteParameter[] Parameters)[] commands)
+            => commands.ExecuteBatch();
+
+        public static void ExecuteBatch(this
             IEnumerable<(string Sql, SqliteParameter[] Parameters)> commands)
         {
             using var connection = new SqliteConnection(Database.ConnectionString);

@@ -8,7 +8,7 @@ public class MaintenanceForm : Form
 {
     private readonly long id;
     private readonly ComboBox building = Ui.Combo(), supplier = Ui.Combo(), contract = Ui.Combo();
-    private readonly TextBox title = Ui.TextBox(), notes = Ui.TextBox(180, allowEnter: true);
+    private readonly TextBox title = Ui.TextBox(), notes = Ui.TextBox(180, multiline: true);
     private readonly ComboBox category = Ui.Combo("Lift", "Protivpožarna zaštita", "Električne instalacije", "Vodovod", "Krov i fasada", "Higijena", "Ostalo"),
         frequency = Ui.Combo("Mesečno", "Kvartalno", "Polugodišnje", "Godišnje", "Jednokratno"),
         status = Ui.Combo("Planirano", "U toku", "Izvršeno", "Odloženo");
@@ -37,12 +37,12 @@ public class MaintenanceForm : Form
     private void LoadContracts()
     {
         var b = Convert.ToInt64(building.SelectedValue ?? 0);
-        var dt = Database.Query("SELECT 0 id,'(bez ugovora)' title UNION ALL SELECT id,title FROM contracts WHERE building_id=$b ORDER BY id", new("$b", b));
+        var dt = Database.Query("SELECT 0 id,'(bez ugovora)' title UNION ALL SELECT id,title FROM contracts WHERE building_id=$b ORDER BY id", new SqliteParameter("$b", b));
         contract.DisplayMember = "title"; contract.ValueMember = "id"; contract.DataSource = dt;
     }
     private void LoadRecord()
     {
-        var dt = Database.Query("SELECT * FROM maintenance_plans WHERE id=$id", new("$id", id)); if (dt.Rows.Count == 0) return;
+        var dt = Database.Query("SELECT * FROM maintenance_plans WHERE id=$id", new SqliteParameter("$id", id)); if (dt.Rows.Count == 0) return;
         var r = dt.Rows[0];
         building.SelectedValue = r["building_id"]; title.Text = Convert.ToString(r["title"])!; category.Text = Convert.ToString(r["category"])!;
         frequency.Text = Convert.ToString(r["frequency"])!; if (DateTime.TryParse(Convert.ToString(r["last_done_date"]), out var d1)) { last.Checked = true; last.Value = d1; }
@@ -76,7 +76,7 @@ public sealed class MaintenanceExecutionForm : Form
     private readonly long planId;
     private readonly DateTimePicker date = Ui.Date();
     private readonly ComboBox status = Ui.Combo("Izvršeno", "Delimično izvršeno", "Odloženo"), supplier = Ui.Combo();
-    private readonly TextBox description = Ui.TextBox(150, allowEnter: true), document = Ui.TextBox();
+    private readonly TextBox description = Ui.TextBox(150, multiline: true), document = Ui.TextBox();
     private readonly NumericUpDown cost = Ui.Number();
     public MaintenanceExecutionForm(long planId)
     {
@@ -95,7 +95,7 @@ public sealed class MaintenanceExecutionForm : Form
 INSERT INTO maintenance_history(maintenance_plan_id,performed_date,status,description,cost,supplier_id,document_path,user_name)
 VALUES($m,$d,$s,$o,$c,$sp,$p,$u)
 """, new("$m", planId), new("$d", date.Value.ToString("yyyy-MM-dd")), new("$s", status.Text), new("$o", description.Text.Trim()), new("$c", cost.Value), new("$sp", sup), new("$p", saved), new("$u", Session.UserName));
-        var frequency = Convert.ToString(Database.Scalar("SELECT frequency FROM maintenance_plans WHERE id=$id", new("$id", planId)));
+        var frequency = Convert.ToString(Database.Scalar("SELECT frequency FROM maintenance_plans WHERE id=$id", new SqliteParameter("$id", planId)));
         DateTime? nextDate = frequency switch { "Mesečno" => date.Value.AddMonths(1), "Kvartalno" => date.Value.AddMonths(3), "Polugodišnje" => date.Value.AddMonths(6), "Godišnje" => date.Value.AddYears(1), _ => null };
         Database.Execute("UPDATE maintenance_plans SET last_done_date=$d,next_due_date=$n,status=$s WHERE id=$id", new("$d", date.Value.ToString("yyyy-MM-dd")),
             new("$n", nextDate is { } n ? n.ToString("yyyy-MM-dd") : DBNull.Value), new("$s", status.Text == "Izvršeno" ? "Planirano" : status.Text), new("$id", planId));
@@ -124,12 +124,12 @@ FROM invoices i JOIN buildings b ON b.id=i.building_id LEFT JOIN suppliers s ON 
 """); Ui.HideId(grid);
     }
     private void Edit(long id) { using var f = new InvoiceForm(id); if (Ui.ShowDialogCentered(f, FindForm()) == DialogResult.OK) RefreshData(); }
-    private void OpenDoc() { FileStorageService.OpenFile(Convert.ToString(Database.Scalar("SELECT file_path FROM invoices WHERE id=$id", new("$id", Ui.SelectedId(grid))))); }
+    private void OpenDoc() { FileStorageService.OpenFile(Convert.ToString(Database.Scalar("SELECT file_path FROM invoices WHERE id=$id", new SqliteParameter("$id", Ui.SelectedId(grid))))); }
 
     private void PostExpense()
     {
         var id = Ui.SelectedId(grid); if (id == 0) return;
-        var rows = Database.Query("SELECT * FROM invoices WHERE id=$id", new("$id", id)); if (rows.Rows.Count == 0) return;
+        var rows = Database.Query("SELECT * FROM invoices WHERE id=$id", new SqliteParameter("$id", id)); if (rows.Rows.Count == 0) return;
         var invoice = rows.Rows[0];
         if (invoice["posted_charge_id"] != DBNull.Value) { MessageBox.Show("Račun je već knjižen u rashode."); return; }
         using var tx = new DatabaseTransaction();
@@ -139,5 +139,5 @@ FROM invoices i JOIN buildings b ON b.id=i.building_id LEFT JOIN suppliers s ON 
         Database.Audit("POST_EXPENSE", "Invoice", id, $"Knjižen rashod #{expenseId}"); RefreshData();
     }
     private void Paid() { var id = Ui.SelectedId(grid); if (id > 0) { using var f = new InvoicePaymentForm(id); if (Ui.ShowDialogCentered(f, FindForm()) == DialogResult.OK) RefreshData(); } }
-    private void Delete() { var id = Ui.SelectedId(grid); if (id > 0 && Ui.ConfirmDelete()) { Database.Execute("DELETE FROM invoices WHERE id=$id", new("$id", id)); RefreshData(); } }
+    private void Delete() { var id = Ui.SelectedId(grid); if (id > 0 && Ui.ConfirmDelete()) { Database.Execute("DELETE FROM invoices WHERE id=$id", new SqliteParameter("$id", id)); RefreshData(); } }
 }

@@ -386,4 +386,27 @@ public static class Ui
     public static long SelectedId(DataGridView g) => g.CurrentRow == null ? 0 : Convert.ToInt64(g.CurrentRow.Cells["id"].Value);
     public static void HideId(DataGridView g) { if (g.Columns.Contains("id")) g.Columns["id"]!.Visible = false; }
     public static void Error(Exception ex) => MessageBox.Show(ex.Message, "Greška", MessageBoxButtons.OK, MessageBoxIcon.Error);
+
+    // TextBox.PlaceholderText ne postoji u .NET Framework 4.8: cue banner se postavlja kao u SearchLookup.
+    extension(System.Windows.Forms.TextBox box)
+    {
+        public string PlaceholderText
+        {
+            set { if (box.IsHandleCreated) SetCueBanner(box, value); else box.HandleCreated += (_, _) => SetCueBanner(box, value); }
+        }
+    }
+
+    // MailAddress.TryCreate ne postoji u .NET Framework 4.8.
+    extension(System.Net.Mail.MailAddress)
+    {
+        public static bool TryCreate(string address, out System.Net.Mail.MailAddress? result)
+        {
+            try { result = new System.Net.Mail.MailAddress(address); return true; }
+            catch (FormatException) { result = null; return false; }
+        }
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
+    private static void SetCueBanner(System.Windows.Forms.TextBox box, string text) { try { SendMessage(box.Handle, 0x1501, (IntPtr)1, text); } catch { } }
 }

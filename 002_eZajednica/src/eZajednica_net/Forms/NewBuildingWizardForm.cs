@@ -14,7 +14,7 @@ public sealed class NewBuildingWizardForm : Form
 {
     private readonly Button back, next, finish;
     private readonly TabControl steps = new() { Dock = DockStyle.Fill, Appearance = TabAppearance.FlatButtons, ItemSize = new(135, 32), SizeMode = TabSizeMode.Fixed };
-    private readonly TextBox name = Ui.TextBox(maxLength: 260), address = Ui.TextBox(maxLength: 260), city = Ui.TextBox(maxLength: 260), manager = Ui.TextBox(maxLength: 260), account = Ui.TextBox(maxLength: 260);
+    private readonly TextBox name = Ui.TextBox(width: 260), address = Ui.TextBox(width: 260), city = Ui.TextBox(width: 260), manager = Ui.TextBox(width: 260), account = Ui.TextBox(width: 260);
     private readonly DateTimePicker contractTo = Ui.Date(true);
     private readonly DataGridView entrances = Ui.Grid(), units = Ui.Grid(), suppliers = Ui.Grid(), preview = Ui.Grid();
     private readonly ComboBox firstCategory = Ui.Combo();
@@ -29,8 +29,8 @@ public sealed class NewBuildingWizardForm : Form
         Ui.ApplyForm(this);
         CreateSteps();
         back = Ui.Button("← Nazad", (_, _) => NavigateStep(-1));
-        next = Ui.Button("Dalje →", (_, _) => NavigateStep(1), accent: true);
-        finish = Ui.Button("Završi", (_, _) => Finish(), width: 120, accent: true);
+        next = Ui.Button("Dalje →", (_, _) => NavigateStep(1), primary: true);
+        finish = Ui.Button("Završi", (_, _) => Finish(), width: 120, primary: true);
         var toolbar = Ui.Toolbar(back, next, finish, Ui.Button("Odustani", (_, _) => Close()));
         Controls.Add(steps); Controls.Add(toolbar);
         steps.SelectedIndexChanged += (_, _) => { index = steps.SelectedIndex; if (index == 5) BuildPreview(); UpdateButtons(); };
@@ -88,7 +88,7 @@ public sealed class NewBuildingWizardForm : Form
 
     private void BuildEditableStep(TabPage page, DataGridView grid, string info, Action add, Action edit, Action delete)
     {
-        var actions = Ui.Toolbar(Ui.Button("+ Dodaj", (_, _) => add(), width: 100, accent: true), Ui.Button("Izmeni", (_, _) => edit(), width: 100), Ui.Button("Obriši", (_, _) => delete(), width: 100));
+        var actions = Ui.Toolbar(Ui.Button("+ Dodaj", (_, _) => add(), width: 100, primary: true), Ui.Button("Izmeni", (_, _) => edit(), width: 100), Ui.Button("Obriši", (_, _) => delete(), width: 100));
         actions.Dock = DockStyle.Top; actions.Height = 54;
         var label = Info(info);
         grid.Dock = DockStyle.Fill;
@@ -110,7 +110,7 @@ public sealed class NewBuildingWizardForm : Form
     private void EditEntrance(DataRow? row)
     {
         using var form = new Form { Text = row == null ? "Novi ulaz" : "Izmena ulaza", Size = new(520, 260), StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false };
-        Ui.ApplyForm(form); var label = Ui.TextBox(); var note = Ui.TextBox(maxLength: 90, multi: true);
+        Ui.ApplyForm(form); var label = Ui.TextBox(); var note = Ui.TextBox(width: 90, multiline: true);
         if (row != null) { label.Text = Convert.ToString(row[0]); note.Text = Convert.ToString(row[1]); }
         var t = Ui.FormTable(); Ui.Row(t, "Oznaka ulaza *", label); Ui.Row(t, "Napomena", note);
         var save = Ui.Button("Sačuvaj", (_, _) =>
@@ -122,7 +122,7 @@ public sealed class NewBuildingWizardForm : Form
             var target = row ?? table.NewRow(); target[0] = label.Text.Trim(); target[1] = note.Text.Trim();
             if (row == null) table.Rows.Add(target);
             form.DialogResult = DialogResult.OK; form.Close();
-        }, width: 110, accent: true);
+        }, width: 110, primary: true);
         form.Controls.Add(t); form.Controls.Add(Ui.Toolbar(save, Ui.Button("Odustani", (_, _) => form.Close(), width: 100))); form.ShowDialog(this);
     }
 
@@ -150,7 +150,7 @@ public sealed class NewBuildingWizardForm : Form
             target["Vlasnik"] = owner.Text.Trim(); target["Telefon"] = phone.Text.Trim(); target["Email"] = email.Text.Trim();
             if (row == null) table.Rows.Add(target);
             form.DialogResult = DialogResult.OK; form.Close();
-        }, width: 110, accent: true);
+        }, width: 110, primary: true);
         form.Controls.Add(t); form.Controls.Add(Ui.Toolbar(save, Ui.Button("Odustani", (_, _) => form.Close(), width: 100))); form.ShowDialog(this);
     }
 
@@ -168,7 +168,7 @@ public sealed class NewBuildingWizardForm : Form
             if (table.Rows.Cast<DataRow>().Any(r => r != row && string.Equals(Convert.ToString(r[0])?.Trim(), nameBox.Text.Trim(), StringComparison.OrdinalIgnoreCase))) { MessageBox.Show("Dobavljač sa tim nazivom je već dodat."); return; }
             var target = row ?? table.NewRow(); target[0] = nameBox.Text.Trim(); target[1] = category.Text.Trim(); target[2] = phone.Text.Trim(); target[3] = email.Text.Trim();
             if (row == null) table.Rows.Add(target);
-            form.DialogResult = DialogResult.OK; form.Close(); }, width: 110, accent: true);
+            form.DialogResult = DialogResult.OK; form.Close(); }, width: 110, primary: true);
         form.Controls.Add(t); form.Controls.Add(Ui.Toolbar(save, Ui.Button("Odustani", (_, _) => form.Close(), width: 100))); form.ShowDialog(this);
     }
 

@@ -98,7 +98,7 @@ public partial class MainForm : Form
         {
             ApplyResponsiveLayout();
             if (Services.SystemSettingsService.GetBool("update_check"))
-                await Services.UpdateService.CheckAndPromptAsync(this, quiet: true);
+                await Services.UpdateService.CheckAndPromptAsync(this, silentWhenCurrent: true);
         };
         Resize += (_, _) => ApplyResponsiveLayout();
         KeyDown += MainKeyDown;

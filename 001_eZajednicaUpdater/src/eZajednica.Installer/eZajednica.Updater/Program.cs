@@ -1,0 +1,1 @@
+namespace eZajednica.Updater; internal static class Program { static void Main(string[] a){} }
