@@ -43,7 +43,7 @@ public abstract class TestBase : IDisposable
             foreach (var f in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (!f.Modal || baseline.Contains(f) || !handled.Add(f)) continue;
-                seen.Add(f.Text + ": " + AllText(f));
+                seen.Add(f.Text + ": " + MessageText(f) + " " + AllText(f));
                 if (answer != null) answer(f); else f.Close();
             }
         };
@@ -52,6 +52,9 @@ public abstract class TestBase : IDisposable
         timer.Stop();
         return seen;
     }
+
+    /// <summary>Mono's MessageBox draws its message itself and keeps it in a private field.</summary>
+    static string MessageText(Form f) => Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f)) ?? "";
 
     /// <summary>All visible text in a control tree (labels, boxes, grids' headers).</summary>
     protected static string AllText(Control c) => c.Text + " " + string.Join(" ", c.Controls.Cast<Control>().Select(AllText));

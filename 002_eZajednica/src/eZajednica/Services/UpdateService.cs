@@ -76,7 +76,7 @@ public static class UpdateService
         var runnerPath = Path.Combine(tempRoot, "eZajednica.Updater.exe");
         File.Copy(sourceUpdater, runnerPath, true);
 
-        var exePath = Environment.ProcessPath ?? Path.Combine(appDirectory, "eZajednica.exe");
+        var exePath = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? Path.Combine(appDirectory, "eZajednica.exe");
         var arguments =
             $"--pid {Environment.ProcessId} --target {Quote(appDirectory.TrimEnd(Path.DirectorySeparatorChar))} " +
             $"--exe {Quote(Path.GetFileName(exePath))} --version {Quote(manifest.Version)} " +

@@ -126,7 +126,7 @@ public partial class MainForm : Form
         b.FlatAppearance.MouseOverBackColor = Ui.Navy2;
         b.Click += (_, _) =>
         {
-            if (!Services.PermissionService.Demand(this, module)) return;
+            if (!Services.PermissionService.Demand(this, module, "View")) return;
             SetActive(b);
             Open(title, factory);
         };
@@ -301,7 +301,7 @@ public partial class MainForm : Form
 
     private void OpenModule(string module, string title, Func<Control> factory)
     {
-        if (!Services.PermissionService.Demand(this, module)) return;
+        if (!Services.PermissionService.Demand(this, module, "View")) return;
         Open(title, factory);
     }
 

@@ -1,0 +1,98 @@
+using eZajednica.Data;
+using eZajednica.Forms;
+using eZajednica.Services;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace eZajednica.Tests;
+
+public class BuildingsTests : TestBase
+{
+    static Form Host(Control view) { var f = new Form { Size = new Size(1000, 700) }; view.Dock = DockStyle.Fill; f.Controls.Add(view); f.Show(); Application.DoEvents(); return f; }
+    static long Building(string name) => Id("SELECT id FROM buildings WHERE name=$n", new SqliteParameter("$n", name));
+    static string SelectedName(BuildingCenterView view) => Convert.ToString(Find<DataGridView>(view).CurrentRow?.Cells["Naziv"].Value) ?? "";
+
+    /// <summary>Opens the selected building's editor from the centre; the editor gets <paramref name="edit"/>, a message box gets <paramref name="answer"/>.</summary>
+    static List<string> EditBuilding(BuildingCenterView view, Action<BuildingEditorForm> edit, string answer = "Yes") =>
+        WithDialogs(() => ButtonNamed(view, "Izmeni zgradu").PerformClick(), f => { if (f is BuildingEditorForm e) edit(e); else ButtonNamed(f, answer).PerformClick(); f.Close(); });
+
+    [Fact]
+    public void CentreOpensOnTheUnitsBuildingWithTheUnitSelected()
+    {
+        var unit = Id("SELECT u.id FROM units u JOIN buildings b ON b.id=u.building_id WHERE u.number='Stan 2' AND b.name='Milana Tepića 20'");
+        var view = new BuildingCenterView(null, "unit", unit);
+        Host(view);
+        var units = All<DataGridView>(view).ElementAt(1);
+        Assert.Equal("Milana Tepića 20", SelectedName(view));
+        Assert.Equal(unit, Ui.SelectedId(units));
+        Assert.Equal("Ana Jovanović", units.CurrentRow!.Cells["Vlasnik"].Value);
+    }
+
+    [Fact]
+    public void EditedBuildingKeepsItsNewFieldsAndNameIsRequired()
+    {
+        var id = Building("Bulevar oslobođenja 55");
+        var view = new BuildingCenterView(id);
+        Host(view);
+        var texts = EditBuilding(view, f =>
+        {
+            var boxes = All<TextBox>(f).ToList();
+            boxes[0].Text = " ";
+            ButtonNamed(f, "Sačuvaj").PerformClick();
+            boxes[0].Text = "Bulevar 55 - Jug"; boxes[2].Text = "Beograd"; boxes[8].Text = "Nova Upravnica";
+            All<DateTimePicker>(f).Last().Checked = false;
+            ButtonNamed(f, "Sačuvaj").PerformClick();
+        }, "OK");
+        Assert.Contains(texts, t => t.StartsWith("Provera podataka"));
+        Assert.Equal("Bulevar 55 - Jug|Bulevar oslobođenja 55|Beograd|Nova Upravnica|-", Database.Scalar("SELECT name||'|'||address||'|'||city||'|'||manager_name||'|'||COALESCE(contract_to,'-') FROM buildings WHERE id=$id", new SqliteParameter("$id", id)));
+        Assert.Equal("Bulevar 55 - Jug", SelectedName(view));
+    }
+
+    [Fact]
+    public void DeactivatedBuildingLeavesTheActiveLists()
+    {
+        var id = Building("Milana Tepića 20");
+        var view = new BuildingCenterView(id);
+        Host(view);
+        EditBuilding(view, f => ButtonNamed(f, "Deaktiviraj").PerformClick());
+        Assert.DoesNotContain(Find<DataGridView>(view).Rows.Cast<DataGridViewRow>(), r => (long)r.Cells["id"].Value == id);
+        Assert.DoesNotContain(SearchLookup.Buildings().Rows.Cast<System.Data.DataRow>(), r => (long)r["id"] == id);
+        Assert.Equal(4L, Id("SELECT COUNT(*) FROM units WHERE building_id=$id", new SqliteParameter("$id", id)));
+    }
+
+    [Fact]
+    public void DeletePermanentlyAsksThenRemovesUnitsChargesAndFilesAfterABackup()
+    {
+        var id = Building("Braće Ribnikar 8");
+        var source = Path.Combine(DataHome, "polisa.pdf");
+        File.WriteAllText(source, "polisa");
+        var stored = FileStorageService.CopyIntoStorage(source, "Documents", id);
+        Database.Execute("INSERT INTO documents(building_id,title,file_path) VALUES($b,'Polisa',$p)", new SqliteParameter("$b", id), new SqliteParameter("$p", stored));
+        var view = new BuildingCenterView(id);
+        Host(view);
+        string Counts() => Convert.ToString(Database.Scalar("SELECT (SELECT COUNT(*) FROM buildings WHERE id=$id)||'/'||(SELECT COUNT(*) FROM units WHERE building_id=$id)||'/'||(SELECT COUNT(*) FROM charges WHERE building_id=$id)", new SqliteParameter("$id", id)))!;
+        EditBuilding(view, f => ButtonNamed(f, "Trajno obriši").PerformClick(), "No");
+        Assert.Equal("1/4/6", Counts());
+        EditBuilding(view, f => ButtonNamed(f, "Trajno obriši").PerformClick());
+        Assert.Equal("0/0/0", Counts());
+        Assert.False(File.Exists(stored));
+        Assert.Single(Directory.GetFiles(Path.Combine(Database.DataDirectory, "Backups", "Safety"), "*pre_delete_Bra*.zip"));
+        Assert.NotEqual("Braće Ribnikar 8", SelectedName(view));
+    }
+
+    [Fact]
+    public void UnitAddedInUnitsViewShowsItsReferenceCodeAndADuplicateCodeIsRefused()
+    {
+        var view = new UnitsView();
+        Host(view);
+        List<string> Add(string number, string code) => WithDialogs(() => ButtonNamed(view, "Novi poseban deo").PerformClick(), f =>
+        {
+            if (f is UnitForm) { var boxes = All<TextBox>(f).ToList(); boxes[0].Text = number; boxes[1].Text = code; ButtonNamed(f, "Sačuvaj").PerformClick(); }
+            f.Close();
+        });
+        Add("Stan 9", "9A");
+        Assert.Contains(Find<DataGridView>(view).Rows.Cast<DataGridViewRow>(), r => (string)r.Cells["Broj"].Value == "Stan 9" && (string)r.Cells["Poziv na broj"].Value == "9A");
+        Assert.Contains(Add("Stan 10", "9a"), t => t.StartsWith("Provera podataka"));
+        Assert.Equal(0L, Id("SELECT COUNT(*) FROM units WHERE number='Stan 10'"));
+    }
+}
