@@ -39,7 +39,12 @@ public class DocumentsTests : ViewTests
             h.Close();
         });
         Assert.Equal(stored, CurrentFile(id));
+        Assert.Equal(stored, grid.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToInt64(r.Cells["id"].Value) == id).Cells["Putanja"].Value);
     }
+
+    [Fact]
+    public void CentreOpenedForASearchResult_SelectsThatDocument()
+        => Assert.Equal(3L, Ui.SelectedId(Find<DataGridView>(Show(new DocumentCenterView(3)))));
 
     [Fact]
     public void NewDocument_NeedsATitleAndAnExistingFile()
@@ -54,6 +59,7 @@ public class DocumentsTests : ViewTests
             f.Close();
         });
         Assert.Equal(2, refusals.Count);
+        Assert.Contains("Naziv dokumenta je obavezan.", refusals[0]); Assert.Contains("Izaberite postojeći fajl.", refusals[1]);
         Assert.Equal(4L, Id("SELECT COUNT(*) FROM documents"));
     }
 

@@ -26,7 +26,7 @@ public class InvoiceTests : TestBase
     {
         Press("Novi račun", "", f =>
         {
-            var boxes = All<TextBox>(f).ToList();
+            var boxes = All<TextBox>(f).Where(b => b.GetType() == typeof(TextBox)).ToList(); // not the amount's inner box
             boxes[0].Text = "RN-77"; boxes[1].Text = "Popravka interfona"; boxes[3].Text = Stored("rn77.pdf");
             Find<NumericUpDown>(f).Value = 12500.50m;
             var category = All<ComboBox>(f).ElementAt(3); category.SelectedIndex = category.FindStringExact("Održavanje");
@@ -63,12 +63,13 @@ public class InvoiceTests : TestBase
     public void InvoiceWithoutNumberOrAmountIsRefused()
     {
         var category = "";
-        var texts = Press("Izmeni", "RN-2026-071", f =>
+        var texts = new List<string>();
+        Press("Izmeni", "RN-2026-071", f =>
         {
             category = All<ComboBox>(f).ElementAt(3).Text;
             var number = Find<TextBox>(f); var amount = Find<NumericUpDown>(f);
-            number.Text = ""; ButtonNamed(f, "Sačuvaj").PerformClick();
-            number.Text = "RN-2026-071-B"; amount.Value = 0; ButtonNamed(f, "Sačuvaj").PerformClick();
+            number.Text = ""; texts.AddRange(WithDialogs(ButtonNamed(f, "Sačuvaj").PerformClick));
+            number.Text = "RN-2026-071-B"; amount.Value = 0; texts.AddRange(WithDialogs(ButtonNamed(f, "Sačuvaj").PerformClick));
         });
         Assert.Equal("Lift", category);
         Assert.Equal(2, texts.Count(t => t.StartsWith("Provera podataka")));

@@ -1,6 +1,5 @@
 using eZajednica.Data;
 using eZajednica.Forms;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace eZajednica.Tests;

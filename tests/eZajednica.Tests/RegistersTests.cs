@@ -57,6 +57,7 @@ public class RegistersTests : ViewTests
         foreach (Form form in new Form[] { new PersonForm(), new SupplierForm() })
             WithDialogs(() => form.ShowDialog(), f => { refusals.AddRange(WithDialogs(() => ButtonNamed(f, "Sačuvaj").PerformClick())); f.Close(); });
         Assert.Equal(2, refusals.Count);
+        Assert.Contains("Ime je obavezno.", refusals[0]); Assert.Contains("Naziv je obavezan.", refusals[1]);
         Assert.Equal(7L, Id("SELECT (SELECT COUNT(*) FROM persons)+(SELECT COUNT(*) FROM suppliers)"));
     }
 

@@ -28,7 +28,7 @@ public abstract class ViewTests : TestBase
     /// <summary>Answers Mono's OpenFileDialog: types the path into 'File name' and presses Open (after the dialog has listed its folder).</summary>
     protected static void PickFile(Form dialog, string path)
     {
-        for (var until = DateTime.Now.AddSeconds(1); DateTime.Now < until;) Application.DoEvents();
+        for (var until = DateTime.Now.AddSeconds(10); Find<ListView>(dialog).Items.Count == 0 && DateTime.Now < until;) Application.DoEvents();
         Find<ComboBox>(dialog, c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
         ButtonNamed(dialog, "Open").PerformClick();
     }
@@ -79,7 +79,7 @@ public class WorkOrdersTests : ViewTests
             refusals.AddRange(WithDialogs(() => ButtonNamed(f, "Sačuvaj").PerformClick()));
             f.Close();
         });
-        Assert.Equal(2, refusals.Count);
+        Assert.Equal(2, refusals.Count(r => r.Contains("Zgrada i naslov su obavezni.")));
         Assert.Equal(2L, Id("SELECT COUNT(*) FROM service_requests"));
     }
 

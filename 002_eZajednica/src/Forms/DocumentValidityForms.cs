@@ -12,7 +12,7 @@ public sealed class DocumentCenterView:UserControl{
         search.PlaceholderText="Pretraži naziv, zgradu, kategoriju ili napomenu...";
         search.TextChanged+=(_,_)=>LoadData();category.SelectedIndexChanged+=(_,_)=>LoadData();
         var bar=Ui.Toolbar(search,category,Ui.Button("Novi dokument",(_,_)=>OpenForm(),135,true),Ui.Button("Izmeni",(_,_)=>OpenForm(Ui.SelectedId(grid)),110),Ui.Button("Nova verzija",AddVersion,125),Ui.Button("Otvori fajl",OpenFile,110),Ui.Button("Istorija verzija",ShowVersions,145),Ui.Button("Obriši",Delete,110));
-        Controls.Add(grid);Controls.Add(bar);grid.CellDoubleClick+=OpenFile;LoadData();}
+        Controls.Add(grid);Controls.Add(bar);grid.CellDoubleClick+=OpenFile;HandleCreated+=(_,_)=>LoadData();}
     private void LoadData(){
         string q=$"%{search.Text.Trim()}%",c=category.Text;
         grid.DataSource=Database.Query("SELECT d.id,COALESCE(b.name,'Bez zgrade') AS Zgrada,d.title AS Naziv,d.category AS Kategorija,d.document_date AS Datum,d.valid_until AS 'Važi do',COALESCE(v.cnt,0) AS Verzija,d.notes AS Napomena,d.file_path AS Putanja FROM documents d LEFT JOIN buildings b ON b.id=d.building_id LEFT JOIN (SELECT document_id,COUNT(*) cnt FROM document_versions GROUP BY document_id)v ON v.document_id=d.id WHERE (d.title LIKE $q OR d.category LIKE $q OR d.notes LIKE $q OR b.name LIKE $q) AND ($c='Sve' OR d.category=$c) ORDER BY d.created_at DESC",new SqliteParameter("$q",q),new SqliteParameter("$c",c));
@@ -28,7 +28,7 @@ public sealed class DocumentCenterView:UserControl{
         Directory.CreateDirectory(folder);string safe=$"{DateTime.Now:yyyyMMdd_HHmmss}_{Path.GetFileName(source)}";string target=Path.Combine(folder,safe);
         File.Copy(source,target,true);return target;
     }
-    private void ShowVersions(object? s,EventArgs e){long id=Ui.SelectedId(grid);if(id==0)return;using var f=new DocumentVersionsForm(id);Ui.ShowDialogCentered(f,null);}
+    private void ShowVersions(object? s,EventArgs e){long id=Ui.SelectedId(grid);if(id==0)return;using var f=new DocumentVersionsForm(id);Ui.ShowDialogCentered(f,null);LoadData();}
     private void Delete(object? s,EventArgs e){long id=Ui.SelectedId(grid);if(id>0&&Ui.ConfirmDelete()){Database.Audit("Brisanje","Document",id,Convert.ToString(grid.CurrentRow?.Cells["Naziv"].Value)??"");Database.Execute("DELETE FROM documents WHERE id=$id",new SqliteParameter("$id",id));LoadData();}}
 }
 public sealed class DocumentForm:Form{

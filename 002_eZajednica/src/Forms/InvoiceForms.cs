@@ -91,7 +91,7 @@ public sealed class InvoicePaymentForm : Form
 
     public InvoicePaymentForm(long id)
     {
-        this.id = id; Text = "Plaćanje ulaznog računa"; Size = new Size(640, 360); Ui.ApplyForm(this);
+        this.id = id; Text = "Plaćanje ulaznog računa"; Size = new Size(760, 330); Ui.ApplyForm(this);
         var form = Ui.FormTable();
         Ui.Row(form, "Datum plaćanja", date); Ui.Row(form, "Način plaćanja", method); Ui.Row(form, "Dokaz o plaćanju", InvoiceForm.FileLine(file));
         Controls.Add(form);

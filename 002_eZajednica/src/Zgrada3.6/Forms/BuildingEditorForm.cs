@@ -22,7 +22,7 @@ namespace eZajednica.Forms
 
         public BuildingEditorForm(long id)
         {
-            this.id = id; Text = "Izmena zgrade"; Size = new Size(760, 780); Ui.ApplyForm(this);
+            this.id = id; Text = "Izmena zgrade"; Size = new Size(760, 720); Ui.ApplyForm(this);
             var form = Ui.FormTable();
             Ui.Row(form, "Naziv *", name); Ui.Row(form, "Adresa *", address); Ui.Row(form, "Grad", city); Ui.Row(form, "Opština", municipality);
             Ui.Row(form, "PIB", taxId); Ui.Row(form, "Matični / registarski broj", registrationNo); Ui.Row(form, "Tekući račun", bankAccount); Ui.Row(form, "Banka", bankName);

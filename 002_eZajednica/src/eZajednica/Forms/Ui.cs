@@ -195,6 +195,7 @@ public static class Ui
         g.SizeChanged += (_, _) => QueueFitGridColumns(g);
         g.ColumnAdded += (_, _) => QueueFitGridColumns(g);
         g.DataError += (s, e) => { e.ThrowException = false; };
+        _ = g.Handle; // Mono gradi kolone ponovo pri kreiranju handle-a i time poništi HideId i skrivene kolone.
         return g;
     }
 
