@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using eZajednica.Data;
 using eZajednica.Forms;
 using eZajednica.Services;
@@ -24,10 +22,10 @@ public class AdminViewsTests : TestBase
     [Fact]
     public void EmailFromTemplateReachesLocalSmtpServerAndIsLogged()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        var port = FreePort();
         using var server = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-u -m aiosmtpd -n -l 127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
         var output = server.StandardOutput.ReadToEndAsync();
-        for (var i = 0; i < 50; i++) { try { new TcpClient("127.0.0.1", port).Dispose(); break; } catch (SocketException) { Thread.Sleep(100); } }
+        AwaitPort(port);
         SystemSettingsService.Set("smtp_host", "127.0.0.1"); SystemSettingsService.Set("smtp_port", port.ToString());
         SystemSettingsService.Set("smtp_ssl", "0"); SystemSettingsService.Set("smtp_from", "uprava@example.rs");
 
@@ -71,8 +69,7 @@ public class AdminViewsTests : TestBase
     [Fact]
     public void PermissionTakenFromRoleHidesItsMenuItem()
     {
-        var view = new PermissionsView();
-        using var host = new Form(); host.Controls.Add(view); host.Show();
+        var view = Show(new PermissionsView());
         Find<ComboBox>(view).Text = "Asistent";
         var grid = Find<DataGridView>(view);
         grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Modul"].Value == "Email").Cells["Pregled"].Value = false;

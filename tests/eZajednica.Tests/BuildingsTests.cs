@@ -8,7 +8,6 @@ namespace eZajednica.Tests;
 
 public class BuildingsTests : TestBase
 {
-    static Form Host(Control view) { var f = new Form { Size = new Size(1000, 700) }; view.Dock = DockStyle.Fill; f.Controls.Add(view); f.Show(); Application.DoEvents(); return f; }
     static long Building(string name) => Id("SELECT id FROM buildings WHERE name=$n", new SqliteParameter("$n", name));
     static string SelectedName(BuildingCenterView view) => Convert.ToString(Find<DataGridView>(view).CurrentRow?.Cells["Naziv"].Value) ?? "";
 
@@ -21,7 +20,7 @@ public class BuildingsTests : TestBase
     {
         var unit = Id("SELECT u.id FROM units u JOIN buildings b ON b.id=u.building_id WHERE u.number='Stan 2' AND b.name='Milana Tepića 20'");
         var view = new BuildingCenterView(null, "unit", unit);
-        var main = Host(view);
+        var main = Show(view).Parent!;
         var units = All<DataGridView>(view).ElementAt(1);
         Assert.Equal("Milana Tepića 20", SelectedName(view));
         Assert.Equal(unit, Ui.SelectedId(units));
@@ -37,8 +36,7 @@ public class BuildingsTests : TestBase
     public void EditedBuildingKeepsItsNewFieldsAndNameIsRequired()
     {
         var id = Building("Bulevar oslobođenja 55");
-        var view = new BuildingCenterView(id);
-        Host(view);
+        var view = Show(new BuildingCenterView(id));
         var texts = new List<string>();
         EditBuilding(view, f =>
         {
@@ -58,8 +56,7 @@ public class BuildingsTests : TestBase
     public void DeactivatedBuildingLeavesTheActiveLists()
     {
         var id = Building("Milana Tepića 20");
-        var view = new BuildingCenterView(id);
-        Host(view);
+        var view = Show(new BuildingCenterView(id));
         EditBuilding(view, f => Press(f, "Deaktiviraj"));
         Assert.DoesNotContain(Find<DataGridView>(view).Rows.Cast<DataGridViewRow>(), r => (long)r.Cells["id"].Value == id);
         Assert.DoesNotContain(SearchLookup.Buildings().Rows.Cast<System.Data.DataRow>(), r => (long)r["id"] == id);
@@ -70,14 +67,12 @@ public class BuildingsTests : TestBase
     public void DeletePermanentlyAsksThenRemovesUnitsChargesAndFilesAfterABackup()
     {
         var id = Building("Braće Ribnikar 8");
-        var source = Path.Combine(DataHome, "polisa.pdf");
-        File.WriteAllText(source, "polisa");
+        var source = NewFile("polisa.pdf", "polisa");
         var stored = FileStorageService.CopyIntoStorage(source, "Documents", id);
         var older = FileStorageService.CopyIntoStorage(source, "Documents", id + 100);
         var doc = Database.Execute("INSERT INTO documents(building_id,title,file_path) VALUES($b,'Polisa',$p)", new SqliteParameter("$b", id), new SqliteParameter("$p", stored));
         Database.Execute("INSERT INTO document_versions(document_id,version_no,file_name,file_path) VALUES($d,1,'polisa.pdf',$p)", new SqliteParameter("$d", doc), new SqliteParameter("$p", older));
-        var view = new BuildingCenterView(id);
-        Host(view);
+        var view = Show(new BuildingCenterView(id));
         string Counts() => Convert.ToString(Database.Scalar("SELECT (SELECT COUNT(*) FROM buildings WHERE id=$id)||'/'||(SELECT COUNT(*) FROM units WHERE building_id=$id)||'/'||(SELECT COUNT(*) FROM charges WHERE building_id=$id)", new SqliteParameter("$id", id)))!;
         EditBuilding(view, f => Press(f, "Trajno obriši", "No"));
         Assert.Equal("1/4/6", Counts());
@@ -91,8 +86,7 @@ public class BuildingsTests : TestBase
     [Fact]
     public void UnitAddedInUnitsViewShowsItsReferenceCodeAndADuplicateCodeIsRefused()
     {
-        var view = new UnitsView();
-        Host(view);
+        var view = Show(new UnitsView());
         var texts = new List<string>();
         void Add(string number, string code) => WithDialogs(() => ButtonNamed(view, "Novi poseban deo").PerformClick(), f =>
         {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace eZajednica.Tests;
 
-public class DocumentsTests : ViewTests
+public class DocumentsTests : TestBase
 {
     static string CurrentFile(long id) => (string)Database.Scalar("SELECT file_path FROM documents WHERE id=$id", new SqliteParameter("$id", id))!;
 

@@ -8,30 +8,9 @@ namespace eZajednica.Tests;
 
 public class FinanceTests : TestBase
 {
-    /// <summary>Shows a view in a window, as MainForm hosts it.</summary>
-    internal static Form Show(Control view) { var f = new Form { Width = 1400, Height = 900 }; view.Dock = DockStyle.Fill; f.Controls.Add(view); f.Show(); Application.DoEvents(); return f; }
-
-    /// <summary>
-    /// Runs an action through WithDialogs, answering each message box with <paramref name="button"/> (else OK) and a file
-    /// dialog with <paramref name="path"/>; returns the message boxes' texts (Mono draws them, so they are read from the box).
-    /// </summary>
-    internal static string Dialogs(Action action, string button = "Yes", string? path = null)
-    {
-        var said = new List<string>();
-        WithDialogs(action, f =>
-        {
-            if (f.GetType().Name == "DialogForm") { All<ComboBox>(f).Last(c => c.GetType() == typeof(ComboBox)).Text = path!; ButtonNamed(f, f.Text == "Open" ? "Open" : "Save").PerformClick(); return; }
-            said.Add(f.Text + ": " + f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f));
-            ButtonNamed(f, All<Button>(f).Any(b => b.Text == button) ? button : "OK").PerformClick();
-        });
-        return string.Join("\n", said);
-    }
-
-    internal static void Select(DataGridView g, Func<DataGridViewRow, bool> match) => g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(match).Cells.Cast<DataGridViewCell>().First(c => c.Visible);
-
     static UserControl Tab(string panel)
     {
-        var view = new FinanceCenterView(); Show(view);
+        var view = Show(new FinanceCenterView());
         var tabs = Find<TabControl>(view); tabs.SelectedIndex = tabs.TabPages.Cast<TabPage>().ToList().FindIndex(p => p.Controls[0].GetType().Name == panel);
         Application.DoEvents();
         return Find<UserControl>(view, c => c.GetType().Name == panel);
@@ -49,7 +28,7 @@ public class FinanceTests : TestBase
         Assert.Contains($"Saldo: {1699m:N2} RSD", AllText(ledger));
 
         Database.Execute("UPDATE accounting_periods SET status='Zaključan' WHERE building_id=1");
-        Select(grid, r => (string)r.Cells["entity_type"].Value == "charge");
+        Pick(grid, r => (string)r.Cells["entity_type"].Value == "charge");
         Assert.Contains("je zaključan", Dialogs(() => ButtonNamed(ledger, "Obriši zaduženje").PerformClick()));
         Assert.Equal(2L, Id("SELECT COUNT(*) FROM charges WHERE unit_id=$u", new SqliteParameter("$u", unit)));
 

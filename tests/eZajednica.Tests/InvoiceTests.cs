@@ -11,7 +11,7 @@ public class InvoiceTests : TestBase
     readonly InvoicesView view;
     readonly DataGridView grid;
 
-    public InvoiceTests() { view = new InvoicesView(); grid = Find<DataGridView>(view); var f = new Form { Size = new Size(1000, 700) }; view.Dock = DockStyle.Fill; f.Controls.Add(view); f.Show(); Application.DoEvents(); }
+    public InvoiceTests() { view = Show(new InvoicesView()); grid = Find<DataGridView>(view); }
 
     DataGridViewRow Row(string number) => grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Broj računa"].Value == number);
     List<string> Press(string button, string number, Action<Form> fill)
@@ -19,7 +19,6 @@ public class InvoiceTests : TestBase
         if (number != "") grid.CurrentCell = Row(number).Cells[1];
         return WithDialogs(() => ButtonNamed(view, button).PerformClick(), f => { if (f is InvoiceForm or InvoicePaymentForm) fill(f); f.Close(); });
     }
-    string Stored(string name) { var path = Path.Combine(DataHome, name); File.WriteAllText(path, name); return path; }
 
     [Fact]
     public void NewInvoiceShowsItsCategoryAndIsBookedAsExpenseOnce()
@@ -27,7 +26,7 @@ public class InvoiceTests : TestBase
         Press("Novi račun", "", f =>
         {
             var boxes = All<TextBox>(f).Where(b => b.GetType() == typeof(TextBox)).ToList(); // not the amount's inner box
-            boxes[0].Text = "RN-77"; boxes[1].Text = "Popravka interfona"; boxes[3].Text = Stored("rn77.pdf");
+            boxes[0].Text = "RN-77"; boxes[1].Text = "Popravka interfona"; boxes[3].Text = NewFile("rn77.pdf", "rn77.pdf");
             Find<NumericUpDown>(f).Value = 12500.50m;
             var category = All<ComboBox>(f).ElementAt(3); category.SelectedIndex = category.FindStringExact("Održavanje");
             ButtonNamed(f, "Sačuvaj").PerformClick();
@@ -50,7 +49,7 @@ public class InvoiceTests : TestBase
         {
             Find<DateTimePicker>(f).Value = new DateTime(2026, 3, 15);
             Find<ComboBox>(f).Text = "Gotovina";
-            Find<TextBox>(f).Text = Stored("izvod.pdf");
+            Find<TextBox>(f).Text = NewFile("izvod.pdf", "izvod.pdf");
             ButtonNamed(f, "Sačuvaj").PerformClick();
         });
         Assert.Equal("Plaćen", Row("RN-2026-071").Cells["Status"].Value);

@@ -1,7 +1,5 @@
 using System.Configuration;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using eZajednica.Data;
 using eZajednica.Forms;
 using eZajednica.Licensing;
@@ -11,37 +9,29 @@ namespace eZajednica.Tests;
 
 public class LicenseAndLoginTests : TestBase
 {
-    // Mono's MessageBox paints its text (field msgbox_text) instead of holding it in a Label.
-    static List<string> Messages(Action action)
-    {
-        var texts = new List<string>();
-        WithDialogs(action, f => { texts.Add(Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f))); f.Close(); });
-        return texts;
-    }
-
     [Fact]
     public void WithoutLicenceNothingIsValidAndNoBuildingCanBeAdded()
     {
         Assert.False(LicenseManager.ValidateInstalled().IsValid);
         using var owner = new Form();
-        var texts = Messages(() => Assert.False(LicensePolicy.CanAddBuilding(owner, true)));
+        var texts = WithDialogs(() => Assert.False(LicensePolicy.CanAddBuilding(owner, true)));
         Assert.Contains(texts, t => t.Contains("Licenca nije važeća"));
     }
 
     [Fact]
     public void ActivationIsRefusedByTheStandInServerAndTheDialogStays()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        var port = FreePort();
         var script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/license-server/license_server.py"));
         using var server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port}") { UseShellExecute = false })!;
         try
         {
             var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None); // the test dll's .config
             config.AppSettings.Settings.Remove("license_server_url"); config.AppSettings.Settings.Add("license_server_url", $"http://127.0.0.1:{port}"); config.Save();
-            for (var i = 0; i < 50; i++) try { using var c = new TcpClient("127.0.0.1", port); break; } catch (SocketException) { Thread.Sleep(100); }
+            AwaitPort(port);
 
             using var form = new ActivationForm(); form.Show(); Find<TextBox>(form).Text = "ABCD-1234";
-            var texts = Messages(() => ButtonNamed(form, "Aktiviraj").PerformClick());
+            var texts = WithDialogs(() => ButtonNamed(form, "Aktiviraj").PerformClick());
             Assert.Contains(texts, t => t.Contains("nije prihvaćen"));
             Assert.False(form.LicenseActivated); Assert.True(form.Visible); Assert.False(LicenseManager.ValidateInstalled().IsValid);
         }
@@ -54,7 +44,7 @@ public class LicenseAndLoginTests : TestBase
         Database.Execute("INSERT INTO users(username,password_hash,full_name,role,is_active) VALUES('pera','pera123','Pera Perić','Asistent',0)");
         Session.UserName = Session.FullName = Session.Role = "";
         var login = new LoginForm(); login.Show();
-        List<string> LogIn(string user, string password) { var boxes = All<TextBox>(login).ToList(); boxes[0].Text = user; boxes[1].Text = password; return Messages(() => ButtonNamed(login, "Prijava").PerformClick()); }
+        List<string> LogIn(string user, string password) { var boxes = All<TextBox>(login).ToList(); boxes[0].Text = user; boxes[1].Text = password; return WithDialogs(() => ButtonNamed(login, "Prijava").PerformClick()); }
         Assert.All(new[] { LogIn("admin", "pogresna"), LogIn("pera", "pera123") }, m => Assert.Contains("Pogrešno korisničko ime ili lozinka", Assert.Single(m)));
         Assert.True(login.Visible); Assert.Equal("", Session.UserName);
 

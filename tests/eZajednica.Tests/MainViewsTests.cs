@@ -8,9 +8,7 @@ public class MainViewsTests : TestBase
 {
     static void Press(Control c, Keys key) => typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(c, [new KeyEventArgs(key)]);
 
-    static Form Host(Control view) { var f = new Form { Size = new Size(1000, 700) }; view.Dock = DockStyle.Fill; f.Controls.Add(view); f.Show(); Application.DoEvents(); return f; }
-
-    static string Figures() => string.Join(" | ", Find<DataGridView>(Host(new DashboardView())).Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value));
+    static string Figures() => string.Join(" | ", Find<DataGridView>(Show(new DashboardView())).Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value));
 
     [Fact]
     public void DashboardShowsTheDemoFigures()
@@ -30,7 +28,7 @@ public class MainViewsTests : TestBase
         var opened = new List<(string, long)>();
         foreach (var q in new[] { "Braće Ribnikar 8", "Stan 2 Milana", "Ana Jovanović" })
         {
-            var grid = Find<DataGridView>(Host(new GlobalSearchView(q, (e, id) => opened.Add((e, id)))));
+            var grid = Find<DataGridView>(Show(new GlobalSearchView(q, (e, id) => opened.Add((e, id)))));
             Press(grid, Keys.Enter);
         }
         Assert.Equal([("building", Id("SELECT id FROM buildings WHERE name='Braće Ribnikar 8'")),
@@ -52,8 +50,7 @@ public class MainViewsTests : TestBase
     [Fact]
     public void SavedCategoryIsOfferedToBatchChargesAndDuplicateCodeIsRefused()
     {
-        var view = new ChargeCategoriesView();
-        Host(view);
+        var view = Show(new ChargeCategoriesView());
         List<string> Add(string code, string name) => WithDialogs(() => ButtonNamed(view, "Nova kategorija").PerformClick(), f =>
         {
             if (f is not ChargeCategoryForm) { f.Close(); return; }

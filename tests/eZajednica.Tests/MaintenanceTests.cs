@@ -6,7 +6,7 @@ using Xunit;
 
 namespace eZajednica.Tests;
 
-public class MaintenanceTests : ViewTests
+public class MaintenanceTests : TestBase
 {
     static object? Plan(long id) => Database.Scalar("SELECT COALESCE(last_done_date,'-')||'|'||COALESCE(next_due_date,'-')||'|'||status FROM maintenance_plans WHERE id=$id", new SqliteParameter("$id", id));
 

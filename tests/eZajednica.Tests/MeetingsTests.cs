@@ -5,7 +5,7 @@ using Xunit;
 
 namespace eZajednica.Tests;
 
-public class MeetingsTests : ViewTests
+public class MeetingsTests : TestBase
 {
     static void AddAttendee(Form workspace, string name, decimal share, bool present)
         => WithDialogs(() => ButtonNamed(workspace, "Dodaj prisutnog").PerformClick(), a =>
@@ -55,7 +55,7 @@ public class MeetingsTests : ViewTests
             Tab(w, 1);
             AddAttendee(w, "Ivana Ilić", 40, true); AddAttendee(w, "Petar Petrović", 35, false);
             Pick(Find<DataGridView>(w, g => g.Visible), Id("SELECT id FROM meeting_attendees WHERE attendee_name='Ivana Ilić'"));
-            WithDialogs(() => ButtonNamed(w, "Obriši").PerformClick(), m => ButtonNamed(m, "Yes").PerformClick());
+            Dialogs(() => ButtonNamed(w, "Obriši").PerformClick());
             w.Close();
         });
         Assert.Equal(0.0, Quorum(id));

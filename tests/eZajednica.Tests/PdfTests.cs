@@ -18,13 +18,8 @@ public class PdfTests : TestBase
     /// <summary>Shows the view, presses its button, answers the save dialog (a modal form under Mono) with Pdf and returns the PDF's text.</summary>
     string Save(Control view, string button, Action<Control>? before = null)
     {
-        var form = new Form(); form.Controls.Add(view); form.Show(); before?.Invoke(view);
-        WithDialogs(ButtonNamed(view, button).PerformClick, f =>
-        {
-            var name = All<ComboBox>(f).FirstOrDefault(c => c.Text.EndsWith(".pdf"));
-            if (name == null) { f.Close(); return; }
-            name.Text = Pdf; All<Button>(f).First(b => b.Text.Replace("&", "") == "Save").PerformClick();
-        });
+        Show(view); before?.Invoke(view);
+        Dialogs(ButtonNamed(view, button).PerformClick, path: Pdf);
         return Run("pdftotext", $"\"{Pdf}\" -");
     }
 
@@ -52,11 +47,7 @@ public class PdfTests : TestBase
     {
         var meeting = Id("SELECT id FROM meetings WHERE status='Održana'");
         Database.Execute("INSERT INTO meeting_attendees(meeting_id,attendee_name,representation,share,is_present) VALUES($m,'Đorđe Šćepanović','Vlasnik',25,1)", new SqliteParameter("$m", meeting));
-        var text = Save(new MeetingsCenterView(), "PDF zapisnik", v =>
-        {
-            var grid = Find<DataGridView>(v);
-            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToInt64(r.Cells["id"].Value) == meeting).Cells["Naslov"];
-        });
+        var text = Save(new MeetingsCenterView(), "PDF zapisnik", v => Pick(Find<DataGridView>(v), meeting));
         Assert.Contains("Đorđe Šćepanović", text);
         Assert.Contains("1. Usvajanje godišnjeg izveštaja", text);
         Assert.Contains("ZA: 62 | PROTIV: 8 | UZDRŽANI: 5 | Rezultat: Usvojeno", text);

@@ -3,7 +3,6 @@ using eZajednica.Finance;
 using eZajednica.Forms;
 using Microsoft.Data.Sqlite;
 using Xunit;
-using static eZajednica.Tests.FinanceTests;
 
 namespace eZajednica.Tests;
 
@@ -19,7 +18,7 @@ public class PeriodsAndCalendarTests : TestBase
     [Fact]
     public void LockingNeedsReasonWritesHistoryBlocksChargesOfTheMonthAndUnlockingOpensIt()
     {
-        var view = new AccountingPeriodsView(); Show(view);
+        var view = Show(new AccountingPeriodsView());
         var reason = Find<TextBox>(view, t => t.Multiline);
         Assert.Equal(": Unesite razlog promene statusa perioda.", Dialogs(() => ButtonNamed(view, "Zaključaj").PerformClick()));
         Assert.False(AccountingPeriodService.IsLocked(1, DateTime.Today));
@@ -44,7 +43,7 @@ public class PeriodsAndCalendarTests : TestBase
         // Every demo deadline moved into this month; one manual event into the next.
         Database.Execute("UPDATE meetings SET meeting_date=$d||' 18:00'; UPDATE maintenance_plans SET next_due_date=$d; UPDATE contracts SET end_date=$d; UPDATE invoices SET due_date=$d; UPDATE calendar_events SET event_date=$d; UPDATE calendar_events SET event_date=date($d,'+1 month') WHERE id=1",
             new SqliteParameter("$d", new DateTime(DateTime.Today.Year, DateTime.Today.Month, 2).ToString("yyyy-MM-dd")));
-        var view = new CalendarView(); Show(view);
+        var view = Show(new CalendarView());
         var grid = Find<DataGridView>(view);
         string Sources() => string.Join(",", grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Izvor"].Value).Distinct().OrderBy(x => x));
         Assert.Equal("Plan održavanja,Ručni događaj,Skupština,Ugovor,Ulazni račun", Sources());
@@ -59,18 +58,18 @@ public class PeriodsAndCalendarTests : TestBase
     [Fact]
     public void ManualEventsAreAddedEditedDeletedAutomaticOnesStay()
     {
-        var view = new CalendarView(); Show(view);
+        var view = Show(new CalendarView());
         var grid = Find<DataGridView>(view);
         WithDialogs(() => ButtonNamed(view, "Novi događaj").PerformClick(), f => { Find<TextBox>(f).Text = "Očitavanje vodomera"; ButtonNamed(f, "Sačuvaj").PerformClick(); });
         long id = Id("SELECT id FROM calendar_events WHERE title='Očitavanje vodomera' AND event_date=$d", new SqliteParameter("$d", DateTime.Today.ToString("yyyy-MM-dd")));
 
-        Select(grid, r => (string)r.Cells["Naslov"].Value == "Očitavanje vodomera");
+        Pick(grid, r => (string)r.Cells["Naslov"].Value == "Očitavanje vodomera");
         WithDialogs(() => ButtonNamed(view, "Izmeni").PerformClick(), f => { Find<TextBox>(f).Text = "Očitavanje kalorimetara"; ButtonNamed(f, "Sačuvaj").PerformClick(); });
         Assert.Equal("Očitavanje kalorimetara", Database.Scalar("SELECT title FROM calendar_events WHERE id=$id", new SqliteParameter("$id", id)));
 
-        Select(grid, r => (string)r.Cells["Izvor"].Value != "Ručni događaj");
+        Pick(grid, r => (string)r.Cells["Izvor"].Value != "Ručni događaj");
         Assert.Equal(": Automatski događaj se briše ili menja u izvornom modulu.", Dialogs(() => ButtonNamed(view, "Obriši").PerformClick()));
-        Select(grid, r => (string)r.Cells["Naslov"].Value == "Očitavanje kalorimetara");
+        Pick(grid, r => (string)r.Cells["Naslov"].Value == "Očitavanje kalorimetara");
         Dialogs(() => ButtonNamed(view, "Obriši").PerformClick());
         Assert.Equal(0L, Id("SELECT COUNT(*) FROM calendar_events WHERE id=$id", new SqliteParameter("$id", id)));
     }

@@ -5,14 +5,14 @@ using Xunit;
 
 namespace eZajednica.Tests;
 
-public class RegistersTests : ViewTests
+public class RegistersTests : TestBase
 {
     static string Names(DataGridView g, string column) => string.Join(",", g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[column].Value));
 
     static void Deactivate(Control view, long id)
     {
         Pick(Find<DataGridView>(view), id);
-        WithDialogs(() => ButtonNamed(view, "Deaktiviraj").PerformClick(), m => ButtonNamed(m, "Yes").PerformClick());
+        Dialogs(() => ButtonNamed(view, "Deaktiviraj").PerformClick());
     }
 
     [Fact]

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using eZajednica.Data;
 using eZajednica.Services;
 using Xunit;
@@ -53,8 +56,37 @@ public abstract class TestBase : IDisposable
         return seen;
     }
 
+    /// <summary>
+    /// Runs an action through WithDialogs, answering each message box with <paramref name="button"/> (else OK) and a file
+    /// dialog with <paramref name="path"/>; returns the message boxes' texts ("title: message", one a line).
+    /// </summary>
+    protected static string Dialogs(Action action, string button = "Yes", string? path = null)
+    {
+        var said = new List<string>();
+        WithDialogs(action, f =>
+        {
+            if (f.GetType().Name == "DialogForm") { PickFile(f, path!); return; }
+            said.Add(f.Text + ": " + MessageText(f));
+            ButtonNamed(f, All<Button>(f).Any(b => b.Text == button) ? button : "OK").PerformClick();
+        });
+        return string.Join("\n", said);
+    }
+
+    /// <summary>
+    /// Answers Mono's open or save file dialog: types the path into 'File name' and presses Open or Save, once the dialog's
+    /// thread has listed its folder (a dialog closed before that thread reports back crashes the runner).
+    /// </summary>
+    protected static void PickFile(Form dialog, string path)
+    {
+        (Private(Private(Find<ListView>(dialog), "vfs"), "worker") as Thread)?.Join(10000); Application.DoEvents();
+        Find<ComboBox>(dialog, c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        Find<Button>(dialog, b => b.Text is "Open" or "Save").PerformClick();
+    }
+
     /// <summary>Mono's MessageBox draws its message itself and keeps it in a private field.</summary>
-    static string MessageText(Form f) => Convert.ToString(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f)) ?? "";
+    static string MessageText(Form f) => Convert.ToString(Private(f, "msgbox_text")) ?? "";
+
+    static object? Private(object? o, string field) => o?.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(o);
 
     /// <summary>All visible text in a control tree (labels, boxes, grids' headers).</summary>
     protected static string AllText(Control c) => c.Text + " " + string.Join(" ", c.Controls.Cast<Control>().Select(AllText));
@@ -73,4 +105,30 @@ public abstract class TestBase : IDisposable
     }
 
     protected static Button ButtonNamed(Control root, string text) => Find<Button>(root, b => b.Text.Trim() == text);
+
+    /// <summary>Shows a view in a window, as MainForm hosts it.</summary>
+    protected static T Show<T>(T view) where T : Control
+    {
+        var host = new Form { Width = 1400, Height = 900 }; view.Dock = DockStyle.Fill; host.Controls.Add(view); host.Show(); Application.DoEvents();
+        return view;
+    }
+
+    /// <summary>The control beside a label in a form table.</summary>
+    protected static T Field<T>(Control root, string label) where T : Control
+    {
+        var lb = Find<Label>(root, l => l.Text == label); var t = (TableLayoutPanel)lb.Parent!;
+        return (T)t.GetControlFromPosition(1, t.GetRow(lb))!;
+    }
+
+    /// <summary>Makes the first row that matches (or the row with that id) the grid's current row.</summary>
+    protected static void Pick(DataGridView g, Func<DataGridViewRow, bool> match) => g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(match).Cells.Cast<DataGridViewCell>().First(c => c.Visible);
+    protected static void Pick(DataGridView g, long id) => Pick(g, r => Convert.ToInt64(r.Cells["id"].Value) == id);
+
+    protected static void Tab(Control root, int index) { Find<TabControl>(root).SelectedIndex = index; Application.DoEvents(); }
+
+    protected string NewFile(string name, string text) { var p = Path.Combine(DataHome, name); File.WriteAllText(p, text); return p; }
+
+    /// <summary>A free local port for a stand-in server, and the wait until the server listens on it.</summary>
+    protected static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+    protected static void AwaitPort(int port) { for (var i = 0; i < 50; i++) try { new TcpClient("127.0.0.1", port).Dispose(); return; } catch (SocketException) { Thread.Sleep(100); } }
 }

@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using eZajednica.Services;
 using eZajednica.Updater;
@@ -78,10 +76,7 @@ public class UpdateTests : TestBase
         var www = Path.Combine(DataHome, "www");
         Directory.CreateDirectory(www);
         File.Copy(Package(("app.txt", "old")), Path.Combine(www, "eZajednica-1.0.0.zip"));
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         var script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/update-server/server.py"));
         using var server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port} \"{www}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
         try

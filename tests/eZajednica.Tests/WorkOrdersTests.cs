@@ -5,38 +5,7 @@ using Xunit;
 
 namespace eZajednica.Tests;
 
-/// <summary>Steps the module tests share: host a view, reach a labelled field, pick a grid row, open a tab, answer a file dialog.</summary>
-public abstract class ViewTests : TestBase
-{
-    protected static T Show<T>(T view) where T : Control
-    {
-        var host = new Form { Width = 1400, Height = 900 }; view.Dock = DockStyle.Fill; host.Controls.Add(view); host.Show(); Application.DoEvents();
-        return view;
-    }
-
-    protected static T Field<T>(Control root, string label) where T : Control
-    {
-        var lb = Find<Label>(root, l => l.Text == label); var t = (TableLayoutPanel)lb.Parent!;
-        return (T)t.GetControlFromPosition(1, t.GetRow(lb))!;
-    }
-
-    protected static void Pick(DataGridView g, long id)
-        => g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToInt64(r.Cells["id"].Value) == id).Cells.Cast<DataGridViewCell>().First(c => c.Visible);
-
-    protected static void Tab(Form f, int index) { Find<TabControl>(f).SelectedIndex = index; Application.DoEvents(); }
-
-    /// <summary>Answers Mono's OpenFileDialog: types the path into 'File name' and presses Open (after the dialog has listed its folder).</summary>
-    protected static void PickFile(Form dialog, string path)
-    {
-        for (var until = DateTime.Now.AddSeconds(10); Find<ListView>(dialog).Items.Count == 0 && DateTime.Now < until;) Application.DoEvents();
-        Find<ComboBox>(dialog, c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-        ButtonNamed(dialog, "Open").PerformClick();
-    }
-
-    protected string NewFile(string name, string text) { var p = Path.Combine(DataHome, name); File.WriteAllText(p, text); return p; }
-}
-
-public class WorkOrdersTests : ViewTests
+public class WorkOrdersTests : TestBase
 {
     static object? Value(string sql, long id) => Database.Scalar(sql, new SqliteParameter("$id", id));
 
@@ -62,7 +31,7 @@ public class WorkOrdersTests : ViewTests
         Assert.Equal(1L, Value("SELECT COUNT(*) FROM service_request_history WHERE service_request_id=$id AND status='Završeno' AND comment='Zamenjen ventil'", id));
 
         Pick(grid, id);
-        WithDialogs(() => ButtonNamed(v, "Obriši").PerformClick(), m => ButtonNamed(m, "Yes").PerformClick());
+        Dialogs(() => ButtonNamed(v, "Obriši").PerformClick());
         Assert.Equal(0L, Value("SELECT (SELECT COUNT(*) FROM service_requests WHERE id=$id)+(SELECT COUNT(*) FROM service_request_history WHERE service_request_id=$id)", id));
     }
 

@@ -1,0 +1,36 @@
+using System.Reflection;
+using eZajednica.Forms;
+using eZajednica.Services;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace eZajednica.Tests;
+
+public class IpsTests : TestBase
+{
+    [Fact]
+    public void QrForChargeIsShownAndSavedAsPng()
+    {
+        var view = Show(new IpsPaymentsView());
+        var unit = Id("SELECT u.id FROM units u JOIN buildings b ON b.id=u.building_id WHERE b.name='Braće Ribnikar 8' AND u.number='Stan 1'");
+        var ids = new[] { Id("SELECT building_id FROM units WHERE id=$u", new SqliteParameter("$u", unit)), unit, Id("SELECT id FROM charges WHERE unit_id=$u AND category='INVEST'", new SqliteParameter("$u", unit)) };
+        var lookups = All<SearchLookup>(view).ToList(); // picked the way a user picks an item from the list
+        for (var i = 0; i < 3; i++) { lookups[i].SelectedId = ids[i]; typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(lookups[i], [EventArgs.Empty]); }
+        SystemSettingsService.Set("payment_account", "160-0000000123456-78");
+        ButtonNamed(view, "Generiši QR").PerformClick();
+        var payload = Find<TextBox>(view, t => t.Multiline).Text;
+        Assert.Equal("K:PR|V:01|C:1|R:160000000012345678|N:Braće Ribnikar 8|I:RSD1199,00|SF:289|S:Investicioni fond|RO:97971", payload);
+        Assert.Equal(new Size(588, 588), Find<PictureBox>(view).Image.Size); // 12 px a module, quiet zone included
+
+        var png = Path.Combine(DataHome, "ips.png");
+        Dialogs(ButtonNamed(view, "Sačuvaj PNG").PerformClick, path: png);
+        Assert.Equal(IpsService.GeneratePng(payload, 12), File.ReadAllBytes(png)); // the image shown above
+    }
+
+    [Fact]
+    public void PayloadKeepsAccountDigitsUsesDecimalCommaAndDropsSeparators()
+    {
+        Assert.Equal("K:PR|V:01|C:1|R:160000000012345678|N:Stambena zajednica   Ulaz A|I:RSD1234,50|SF:189|S:Održavanje mart 2026|RO:001234",
+            IpsService.BuildPayload(" 160-0000000123456-78 ", "Stambena zajednica | Ulaz A", 1234.5m, "Održavanje\nmart|2026 ", "12-34", "00", "189"));
+    }
+}
