@@ -7,9 +7,10 @@ Serves over HTTPS on 127.0.0.1:PORT the packages in FOLDER (eZajednica-<version>
 UpdateManifest of the newest one (Version, PackageUrl, Sha256, Notes from eZajednica-<version>.txt, Mandatory).
 Address it as https://localhost:PORT/...: Mono's TLS does not match the certificate's IP name.
 At start it makes cert.pem/key.pem beside this file (self-signed for localhost and 127.0.0.1, openssl CLI) if missing,
-and trusts cert.pem for Mono (cert-sync --user), then prints "ready".
+and trusts cert.pem for Mono (cert-sync --user), then prints "ready". The subject is made unique: cert-sync --user keeps
+its store in files named by subject hash and drops a certificate whose file a new one with the same subject replaced.
 """
-import hashlib, http.server, json, pathlib, ssl, subprocess, sys
+import hashlib, http.server, json, pathlib, secrets, ssl, subprocess, sys
 
 HERE = pathlib.Path(__file__).resolve().parent
 CERT, KEY = HERE / "cert.pem", HERE / "key.pem"
@@ -40,7 +41,7 @@ class Handler(http.server.SimpleHTTPRequestHandler):
 
 
 if not CERT.exists():
-    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=localhost",
+    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=localhost/O=eZajednica update stand-in " + secrets.token_hex(4),
                     "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1", "-keyout", str(KEY), "-out", str(CERT)],
                    check=True, capture_output=True)
 subprocess.run(["cert-sync", "--user", str(CERT)], check=True, capture_output=True)
