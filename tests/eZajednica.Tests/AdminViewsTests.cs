@@ -20,6 +20,15 @@ public class AdminViewsTests : TestBase
     static string LastEmailStatus() => Convert.ToString(Database.Scalar("SELECT status||'|'||COALESCE(error,'')||'|'||sent_by FROM email_history ORDER BY id DESC LIMIT 1"))!;
 
     [Fact]
+    public void FinancialAuditShowsWhatTheTriggersWroteNewestFirst()
+    {
+        Database.Execute("UPDATE payments SET is_reversed=1 WHERE id=(SELECT MIN(id) FROM payments)");
+        var first = Find<DataGridView>(Show(new FinancialAuditView())).Rows[0];
+        Assert.Equal(("Payment", "UPDATE"), (first.Cells["Entitet"].Value, first.Cells["Operacija"].Value));
+        Assert.Contains("\"reversed\":1", Convert.ToString(first.Cells["Nove vrednosti"].Value));
+    }
+
+    [Fact]
     public void EmailFromTemplateReachesLocalSmtpServerAndIsLogged()
     {
         var port = FreePort();

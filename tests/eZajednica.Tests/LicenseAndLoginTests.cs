@@ -19,6 +19,14 @@ public class LicenseAndLoginTests : TestBase
     }
 
     [Fact]
+    public void LicenceViewShowsTheStateAndStartsActivation()
+    {
+        var view = Show(new LicenseStatusView());
+        Assert.Contains("Nije važeća", AllText(view)); Assert.Contains("Licenca nije instalirana.", AllText(view));
+        Assert.Contains(WithDialogs(() => ButtonNamed(view, "Aktiviraj licencu").PerformClick()), t => t.StartsWith("Aktivacija licence"));
+    }
+
+    [Fact]
     public void ActivationIsRefusedByTheStandInServerAndTheDialogStays()
     {
         var port = FreePort();

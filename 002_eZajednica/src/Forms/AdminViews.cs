@@ -16,7 +16,7 @@ public class EmailCenterView:UserControl{
   RefreshData();if(error==null)MessageBox.Show("Poruka je poslata.");else MessageBox.Show("Slanje nije uspelo: "+error,"Greška",MessageBoxButtons.OK,MessageBoxIcon.Error);
  }
 }
-public class FinancialAuditView:UserControl{public FinancialAuditView(){var g=Ui.Grid();g.DataSource=Database.Query("SELECT created_at AS Vreme,user_name AS Korisnik,entity AS Entitet,entity_id AS ID,operation AS Operacija,old_values AS 'Stare vrednosti',new_values AS 'Nove vrednosti' FROM financial_audit ORDER BY id DESC LIMIT 2000");Controls.Add(g);Controls.Add(Ui.Title("Finansijski audit"));}}
+public class FinancialAuditView:UserControl{public FinancialAuditView(){var g=Ui.Grid();g.DataSource=Database.Query("SELECT created_at AS Vreme,user_name AS Korisnik,entity AS Entitet,entity_id AS ID,operation AS Operacija,old_values AS 'Stare vrednosti',new_values AS 'Nove vrednosti' FROM financial_audit ORDER BY financial_audit.id DESC LIMIT 2000");Controls.Add(g);Controls.Add(Ui.Title("Finansijski audit"));}}
 public class BackupCenterView:UserControl{readonly DataGridView grid=Ui.Grid();
  public BackupCenterView(){Controls.Add(grid);Controls.Add(Ui.Toolbar(Ui.Button("Napravi backup",(s,e)=>Create(),140,true),Ui.Button("Osveži",(s,e)=>RefreshData(),110)));Controls.Add(Ui.Title("Backup centar"));RefreshData();}
  void RefreshData(){grid.DataSource=Database.Query("SELECT created_at Vreme,file_path Fajl,size_bytes 'Veličina (B)',user_name Korisnik,status Status FROM backup_history ORDER BY id DESC");}
