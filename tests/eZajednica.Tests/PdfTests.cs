@@ -23,7 +23,7 @@ public class PdfTests : TestBase
         return Run("pdftotext", $"\"{Pdf}\" -");
     }
 
-    static string Run(string tool, string args)
+    internal static string Run(string tool, string args)
     {
         using var p = Process.Start(new ProcessStartInfo(tool, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
         var output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return output;

@@ -20,7 +20,7 @@ public class ReportsTests : TestBase
     string Summary => All<Label>(view).Single(l => l.Dock == DockStyle.Bottom).Text;
 
     [Fact]
-    public void UnitReportShowsRunningBalanceAndGoesToCsv()
+    public void UnitReportShowsRunningBalanceAndGoesToCsvAndPdf()
     {
         combos[3].SelectedValue = Unit("Stan 2"); // demo: 1,500.00 and 1,364.00 charged on the 1st, 1,500.00 paid 4 days ago
         Assert.Equal([$"{1500m:N2}", $"{2864m:N2}", $"{1364m:N2}"], Column("Saldo"));
@@ -33,6 +33,10 @@ public class ReportsTests : TestBase
         Assert.Equal("\"Datum\";\"Vrsta\";\"Kategorija\";\"Opis\";\"Poziv na broj\";\"Zaduženje\";\"Uplata\";\"Saldo\"", lines[3]);
         Assert.Equal(7, lines.Length);
         Assert.EndsWith($"\"Uplata\";\"\";\"Uplata mesečnih obaveza\";\"97-2\";\"{0m:N2}\";\"{1500m:N2}\";\"{1364m:N2}\"", lines[6]);
+
+        var pdf = Path.Combine(DataHome, "kartica.pdf");
+        Assert.Equal(": PDF izveštaj je sačuvan.", Dialogs(ButtonNamed(view, "Izvezi PDF").PerformClick, path: pdf));
+        Assert.Contains($"Saldo: {1364m:N2} RSD", PdfTests.Run("pdftotext", $"\"{pdf}\" -"));
     }
 
     [Fact]
