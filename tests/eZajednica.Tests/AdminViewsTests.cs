@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using eZajednica.Data;
 using eZajednica.Forms;
@@ -31,10 +30,8 @@ public class AdminViewsTests : TestBase
     [Fact]
     public void EmailFromTemplateReachesLocalSmtpServerAndIsLogged()
     {
-        var port = FreePort();
-        using var server = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-u -m aiosmtpd -n -l 127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var output = server.StandardOutput.ReadToEndAsync();
-        AwaitPort(port);
+        var (server, port, output) = StartSmtp();
+        using var _ = server;
         SystemSettingsService.Set("smtp_host", "127.0.0.1"); SystemSettingsService.Set("smtp_port", port.ToString());
         SystemSettingsService.Set("smtp_ssl", "0"); SystemSettingsService.Set("smtp_from", "uprava@example.rs");
 

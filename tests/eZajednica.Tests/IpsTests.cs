@@ -1,7 +1,5 @@
-using System.Reflection;
 using eZajednica.Forms;
 using eZajednica.Services;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace eZajednica.Tests;
@@ -12,10 +10,7 @@ public class IpsTests : TestBase
     public void QrForChargeIsShownAndSavedAsPng()
     {
         var view = Show(new IpsPaymentsView());
-        var unit = Id("SELECT u.id FROM units u JOIN buildings b ON b.id=u.building_id WHERE b.name='Braće Ribnikar 8' AND u.number='Stan 1'");
-        var ids = new[] { Id("SELECT building_id FROM units WHERE id=$u", new SqliteParameter("$u", unit)), unit, Id("SELECT id FROM charges WHERE unit_id=$u AND category='INVEST'", new SqliteParameter("$u", unit)) };
-        var lookups = All<SearchLookup>(view).ToList(); // picked the way a user picks an item from the list
-        for (var i = 0; i < 3; i++) { lookups[i].SelectedId = ids[i]; typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(lookups[i], [EventArgs.Empty]); }
+        ChooseCharge(view, Unit("Stan 1"), "INVEST");
         SystemSettingsService.Set("payment_account", "160-0000000123456-78");
         ButtonNamed(view, "Generiši QR").PerformClick();
         var payload = Find<TextBox>(view, t => t.Multiline).Text;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using eZajednica.Data;
 using eZajednica.Forms;
@@ -13,7 +12,6 @@ public class PdfTests : TestBase
 {
     string Pdf => Path.Combine(DataHome, "izlaz.pdf");
 
-    static long Unit(string number) => Id("SELECT u.id FROM units u JOIN buildings b ON b.id=u.building_id WHERE b.name='Braće Ribnikar 8' AND u.number=$n", new SqliteParameter("$n", number));
 
     /// <summary>Shows the view, presses its button, answers the save dialog (a modal form under Mono) with Pdf and returns the PDF's text.</summary>
     string Save(Control view, string button, Action<Control>? before = null)
@@ -81,13 +79,8 @@ public class PdfTests : TestBase
     [Fact]
     public void IpsPdfHoldsQrImageAndPayload()
     {
-        var view = new IpsPaymentsView(); var unit = Unit("Stan 1");
-        var text = Save(view, "Izvezi PDF", v =>
-        {
-            var lookups = All<SearchLookup>(v).ToList(); // chosen the way a user picks an item from the list
-            var ids = new[] { Id("SELECT building_id FROM units WHERE id=$u", new SqliteParameter("$u", unit)), unit, Id("SELECT id FROM charges WHERE unit_id=$u AND category='REDOVNO'", new SqliteParameter("$u", unit)) };
-            for (var i = 0; i < 3; i++) { lookups[i].SelectedId = ids[i]; typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(lookups[i], [EventArgs.Empty]); }
-        });
+        var view = new IpsPaymentsView();
+        var text = Save(view, "Izvezi PDF", v => ChooseCharge(v, Unit("Stan 1"), "REDOVNO"));
         var payload = Find<TextBox>(view, t => t.Multiline).Text;
         Assert.StartsWith("K:PR|V:01|C:1|R:", payload);
         Assert.Contains(Regex.Replace(payload, @"\s", ""), Regex.Replace(text, @"\s", ""));

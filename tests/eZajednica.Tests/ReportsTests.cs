@@ -13,8 +13,6 @@ public class ReportsTests : TestBase
 
     public ReportsTests() { view = Show(new ReportsView()); combos = All<ComboBox>(view).ToList(); }
 
-    static long Unit(string number) => Id("SELECT u.id FROM units u JOIN buildings b ON b.id=u.building_id WHERE b.name='Braće Ribnikar 8' AND u.number=$n", new SqliteParameter("$n", number));
-
     IEnumerable<string> Column(string name) => Find<DataGridView>(view).Rows.Cast<DataGridViewRow>().Select(r => Convert.ToDecimal(r.Cells[name].Value).ToString("N2"));
 
     string Summary => All<Label>(view).Single(l => l.Dock == DockStyle.Bottom).Text;

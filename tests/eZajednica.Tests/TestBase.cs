@@ -130,5 +130,25 @@ public abstract class TestBase : IDisposable
 
     /// <summary>A free local port for a stand-in server, and the wait until the server listens on it.</summary>
     protected static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+    /// <summary>A demo unit of 'Braće Ribnikar 8' by its number.</summary>
+    protected static long Unit(string number) => Id("SELECT u.id FROM units u JOIN buildings b ON b.id=u.building_id WHERE b.name='Braće Ribnikar 8' AND u.number=$n", new Microsoft.Data.Sqlite.SqliteParameter("$n", number));
+
+    /// <summary>Picks building, unit and the unit's charge of a category in the IPS view, the way a user picks from the lists.</summary>
+    protected static void ChooseCharge(Control view, long unit, string category)
+    {
+        var ids = new[] { Id("SELECT building_id FROM units WHERE id=$u", new Microsoft.Data.Sqlite.SqliteParameter("$u", unit)), unit, Id("SELECT id FROM charges WHERE unit_id=$u AND category=$c", new Microsoft.Data.Sqlite.SqliteParameter("$u", unit), new Microsoft.Data.Sqlite.SqliteParameter("$c", category)) };
+        var lookups = All<eZajednica.Forms.SearchLookup>(view).ToList();
+        for (var i = 0; i < 3; i++) { lookups[i].SelectedId = ids[i]; typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(lookups[i], [EventArgs.Empty]); }
+    }
+
+    /// <summary>Starts Debian's aiosmtpd (the SMTP stand-in) on a free port; Output holds what it printed once it is killed.</summary>
+    protected static (System.Diagnostics.Process Server, int Port, Task<string> Output) StartSmtp()
+    {
+        var port = FreePort();
+        var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/python3", $"-u -m aiosmtpd -n -l 127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = server.StandardOutput.ReadToEndAsync(); AwaitPort(port);
+        return (server, port, output);
+    }
+
     protected static void AwaitPort(int port) { for (var i = 0; i < 50; i++) try { new TcpClient("127.0.0.1", port).Dispose(); return; } catch (SocketException) { Thread.Sleep(100); } }
 }

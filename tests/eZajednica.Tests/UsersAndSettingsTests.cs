@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using eZajednica.Data;
 using eZajednica.Forms;
@@ -69,9 +68,8 @@ public class UsersAndSettingsTests : TestBase
     [Fact]
     public void TestMailReachesLocalSmtpServer()
     {
-        var port = FreePort();
-        using var server = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-u -m aiosmtpd -n -l 127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var output = server.StandardOutput.ReadToEndAsync(); AwaitPort(port);
+        var (server, port, output) = StartSmtp();
+        using var _ = server;
         var view = Show(new SettingsView()); Find<TabControl>(view).SelectedIndex = 1;
         Field<TextBox>(view, "SMTP host *").Text = "127.0.0.1"; Field<NumericUpDown>(view, "Port").Value = port; Field<CheckBox>(view, "Zaštita").Checked = false;
         Field<TextBox>(view, "Pošiljalac email *").Text = "uprava@example.rs"; Field<FlowLayoutPanel>(view, "Test primalac").Controls[0].Text = "stanar@example.rs";
