@@ -101,4 +101,25 @@ public class BuildingsTests : TestBase
         Assert.Contains(texts, t => t.StartsWith("Provera podataka"));
         Assert.Equal(0L, Id("SELECT COUNT(*) FROM units WHERE number='Stan 10'"));
     }
+
+    [Fact]
+    public void OwnerAddedWithoutAnEndDateStaysCurrent_AndEditingItsShareKeepsItOpenEnded()
+    {
+        var view = Show(new UnitsView()); var grid = Find<DataGridView>(view);
+        long unit = Unit("Lokal 1"), petar = Id("SELECT id FROM persons WHERE full_name='Petar Petrović'");
+        string Ownership() => Convert.ToString(Database.Scalar("SELECT share||'|'||COALESCE(valid_to,'-') FROM ownerships WHERE unit_id=$u AND person_id=$p", new SqliteParameter("$u", unit), new SqliteParameter("$p", petar)))!;
+        Pick(grid, unit);
+        WithDialogs(() => ButtonNamed(view, "Izmeni").PerformClick(), f =>
+        {
+            Tab(f, 1); var owners = All<DataGridView>(f).Last();
+            WithDialogs(() => ButtonNamed(f, "Dodaj vlasnika").PerformClick(), o => { Find<SearchLookup>(o).SelectedId = petar; Find<NumericUpDown>(o).Value = 50; ButtonNamed(o, "Sačuvaj").PerformClick(); });
+            Assert.Equal("50.0|-", Ownership());
+            Pick(owners, r => (string)r.Cells[1].Value == "Petar Petrović");
+            WithDialogs(() => ButtonNamed(f, "Izmeni vezu").PerformClick(), o => { Find<NumericUpDown>(o).Value = 40; ButtonNamed(o, "Sačuvaj").PerformClick(); });
+            f.Close();
+        });
+        Assert.Equal("40.0|-", Ownership());
+        ButtonNamed(view, "Osveži").PerformClick();
+        Assert.Contains("Petar Petrović", (string)grid.Rows.Cast<DataGridViewRow>().Single(r => (long)r.Cells["id"].Value == unit).Cells["Vlasnik"].Value);
+    }
 }

@@ -78,4 +78,27 @@ public class DocumentsTests : TestBase
         Find<TextBox>(v).Text = "polisa";
         Assert.Equal("", Titles());
     }
+
+    [Fact]
+    public void OpenFile_HandsTheStoredFileToXdgOpen_AndAMissingFileIsReported()
+    {
+        var bin = Directory.CreateDirectory(Path.Combine(DataHome, "bin")).FullName; var log = Path.Combine(DataHome, "opened.log");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{log}'\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open"))!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var stored = eZajednica.Services.FileStorageService.CopyIntoStorage(NewFile("kucni red.pdf", "pravila"), "Documents", 1);
+            Database.Execute("UPDATE documents SET file_path=$p WHERE id=1", new SqliteParameter("$p", stored));
+            var v = Show(new DocumentCenterView()); var grid = Find<DataGridView>(v);
+            Pick(grid, 1);
+            Assert.Equal("", Dialogs(() => ButtonNamed(v, "Otvori fajl").PerformClick()));
+            for (var i = 0; i < 50 && !File.Exists(log); i++) Thread.Sleep(100);
+            Assert.Equal(stored, File.ReadAllText(log).Trim());
+            Pick(grid, 2);
+            Assert.Equal("Dokument: Fajl nije pronađen na sačuvanoj lokaciji.", Dialogs(() => ButtonNamed(v, "Otvori fajl").PerformClick()));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
 }

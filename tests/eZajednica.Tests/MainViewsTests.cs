@@ -23,17 +23,27 @@ public class MainViewsTests : TestBase
     }
 
     [Fact]
-    public void SearchOpensBuildingUnitAndPerson()
+    public void SearchWithoutHitsLeavesTheViewWorking_AndResultsOpenCentarZgradaOnTheirRows()
     {
-        var opened = new List<(string, long)>();
-        foreach (var q in new[] { "Braće Ribnikar 8", "Stan 2 Milana", "Ana Jovanović" })
+        var main = new MainForm(); main.Show();
+        var header = (TextBox)typeof(MainForm).GetField("globalSearch", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(main)!;
+        DataGridView Search(string q) { header.Text = q; Press(header, Keys.Enter); Application.DoEvents(); return Find<DataGridView>(Find<GlobalSearchView>(main)); }
+        var results = Search("nemaovoga123");
+        Assert.Equal(0, results.Rows.Count);
+        Find<TextBox>(Find<GlobalSearchView>(main)).Text = "Ribnikar"; ButtonNamed(main, "Pretraži").PerformClick();
+        Assert.Equal(5, results.Rows.Count); Assert.False(results.Columns["entity"]!.Visible);
+        // Records in middle rows of Centar zgrada's grids; the new owner comes between Ivana and Marko in Bulevar oslobođenja 55.
+        var person = Database.Execute("INSERT INTO persons(full_name) VALUES('Jovan Jovanović')");
+        Database.Execute("INSERT INTO ownerships(unit_id,person_id,share,valid_from) SELECT u.id,$p,100,date('now') FROM units u JOIN buildings b ON b.id=u.building_id WHERE b.name='Bulevar oslobođenja 55' AND u.number='Stan 1'", new Microsoft.Data.Sqlite.SqliteParameter("$p", person));
+        foreach (var (q, building, grid, column, current) in new[] { ("Bulevar oslobođenja 55", "Bulevar oslobođenja 55", 0, "Naziv", "Bulevar oslobođenja 55"),
+            ("Lokal 1 Braće", "Braće Ribnikar 8", 1, "Broj", "Lokal 1"), ("Jovan Jovanović", "Bulevar oslobođenja 55", 2, "Ime i prezime", "Jovan Jovanović") })
         {
-            var grid = Find<DataGridView>(Show(new GlobalSearchView(q, (e, id) => opened.Add((e, id)))));
-            Press(grid, Keys.Enter);
+            Press(Search(q), Keys.Enter); Application.DoEvents();
+            var grids = All<DataGridView>(Find<BuildingCenterView>(main)).ToList();
+            Assert.Equal(building, grids[0].CurrentRow!.Cells["Naziv"].Value);
+            Assert.Equal(current, grids[grid].CurrentRow!.Cells[column].Value);
+            Assert.True(grids[grid].CurrentRow!.Displayed);
         }
-        Assert.Equal([("building", Id("SELECT id FROM buildings WHERE name='Braće Ribnikar 8'")),
-            ("unit", Id("SELECT u.id FROM units u JOIN buildings b ON b.id=u.building_id WHERE u.number='Stan 2' AND b.name='Milana Tepića 20'")),
-            ("person", Id("SELECT id FROM persons WHERE full_name='Ana Jovanović'"))], opened);
     }
 
     [Fact]

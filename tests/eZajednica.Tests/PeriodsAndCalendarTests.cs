@@ -18,6 +18,7 @@ public class PeriodsAndCalendarTests : TestBase
     [Fact]
     public void LockingNeedsReasonWritesHistoryBlocksChargesOfTheMonthAndUnlockingOpensIt()
     {
+        Database.Execute("DELETE FROM accounting_periods WHERE building_id=1"); // a period with no row yet counts as open
         var view = Show(new AccountingPeriodsView());
         var reason = Find<TextBox>(view, t => t.Multiline);
         Assert.Equal(": Unesite razlog promene statusa perioda.", Dialogs(() => ButtonNamed(view, "Zaključaj").PerformClick()));

@@ -109,7 +109,8 @@ public abstract class TestBase : IDisposable
     /// <summary>Shows a view in a window, as MainForm hosts it.</summary>
     protected static T Show<T>(T view) where T : Control
     {
-        var host = new Form { Width = 1400, Height = 900 }; view.Dock = DockStyle.Fill; host.Controls.Add(view); host.Show(); Application.DoEvents();
+        var host = new Form { Width = 1400, Height = 900 }; host.Show();
+        host.SuspendLayout(); view.Dock = DockStyle.Fill; host.Controls.Add(view); host.ResumeLayout(true); eZajednica.Forms.Ui.PrepareView(view); Application.DoEvents(); Application.DoEvents(); // the second runs what the view queued (BeginInvoke) during the first
         return view;
     }
 

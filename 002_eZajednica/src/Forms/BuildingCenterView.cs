@@ -22,7 +22,7 @@ public sealed class BuildingCenterView:UserControl{
         buildings.SelectionChanged+=(_,_)=>LoadDetails();buildings.CellDoubleClick+=(_,_)=>EditBuilding();units.CellDoubleClick+=(_,_)=>EditUnit(Ui.SelectedId(units));
         var b=entity=="unit"?Database.Scalar("SELECT building_id FROM units WHERE id=$id",new SqliteParameter("$id",entityId))
             :entity=="person"?Database.Scalar("SELECT u.building_id FROM ownerships o JOIN units u ON u.id=o.unit_id WHERE o.person_id=$id ORDER BY "+ActiveOwnership+" DESC,o.valid_from DESC LIMIT 1",new SqliteParameter("$id",entityId)):buildingId;
-        Load+=(_,_)=>{LoadBuildings();Select(buildings,Convert.ToInt64(b??0));if(entity=="unit")Select(units,entityId);if(entity=="person"){tabs.SelectedIndex=1;BeginInvoke(new Action(()=>Select(owners,entityId)));}};
+        Load+=(_,_)=>{LoadBuildings();if(entity=="person")tabs.SelectedIndex=1;BeginInvoke(new Action(()=>{Select(buildings,Convert.ToInt64(b??0));if(entity=="unit")Select(units,entityId);if(entity=="person")Select(owners,entityId);}));};
     }
     internal static DataTable Units(long buildingId)=>Database.Query("SELECT u.id,u.number Broj,u.payment_reference_code 'Poziv na broj',e.label Ulaz,u.floor Sprat,u.type Tip,u.area 'Površina m²',u.ownership_share 'Udeo %',u.status Status,(SELECT group_concat(p.full_name,', ') FROM ownerships o JOIN persons p ON p.id=o.person_id WHERE o.unit_id=u.id AND "+ActiveOwnership+") Vlasnik FROM units u LEFT JOIN entrances e ON e.id=u.entrance_id WHERE u.building_id=$b ORDER BY u.number",new SqliteParameter("$b",buildingId));
     static void Select(DataGridView g,long id){foreach(DataGridViewRow r in g.Rows)if(Convert.ToInt64(r.Cells["id"].Value)==id){g.CurrentCell=r.Cells[1];return;}}

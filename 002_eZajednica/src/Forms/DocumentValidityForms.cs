@@ -12,7 +12,7 @@ public sealed class DocumentCenterView:UserControl{
         search.PlaceholderText="Pretraži naziv, zgradu, kategoriju ili napomenu...";
         search.TextChanged+=(_,_)=>LoadData();category.SelectedIndexChanged+=(_,_)=>LoadData();
         var bar=Ui.Toolbar(search,category,Ui.Button("Novi dokument",(_,_)=>OpenForm(),135,true),Ui.Button("Izmeni",(_,_)=>OpenForm(Ui.SelectedId(grid)),110),Ui.Button("Nova verzija",AddVersion,125),Ui.Button("Otvori fajl",OpenFile,110),Ui.Button("Istorija verzija",ShowVersions,145),Ui.Button("Obriši",Delete,110));
-        Controls.Add(grid);Controls.Add(bar);grid.CellDoubleClick+=OpenFile;HandleCreated+=(_,_)=>LoadData();}
+        Controls.Add(grid);Controls.Add(bar);grid.CellDoubleClick+=OpenFile;HandleCreated+=(_,_)=>BeginInvoke(new Action(LoadData));}
     private void LoadData(){
         string q=$"%{search.Text.Trim()}%",c=category.Text;
         grid.DataSource=Database.Query("SELECT d.id,COALESCE(b.name,'Bez zgrade') AS Zgrada,d.title AS Naziv,d.category AS Kategorija,d.document_date AS Datum,d.valid_until AS 'Važi do',COALESCE(v.cnt,0) AS Verzija,d.notes AS Napomena,d.file_path AS Putanja FROM documents d LEFT JOIN buildings b ON b.id=d.building_id LEFT JOIN (SELECT document_id,COUNT(*) cnt FROM document_versions GROUP BY document_id)v ON v.document_id=d.id WHERE (d.title LIKE $q OR d.category LIKE $q OR d.notes LIKE $q OR b.name LIKE $q) AND ($c='Sve' OR d.category=$c) ORDER BY d.created_at DESC",new SqliteParameter("$q",q),new SqliteParameter("$c",c));
@@ -20,7 +20,7 @@ public sealed class DocumentCenterView:UserControl{
         if(openId>0)foreach(DataGridViewRow r in grid.Rows)if(Convert.ToInt64(r.Cells["id"].Value)==openId){r.Selected=true;grid.CurrentCell=r.Cells.Cast<DataGridViewCell>().First(cell=>cell.Visible);break;}
     }
     private void OpenForm(long id=0){using var f=new DocumentForm(id);if(Ui.ShowDialogCentered(f,null)==DialogResult.OK)LoadData();}
-    private void OpenFile(object? s,EventArgs e){if(grid.CurrentRow==null)return;var p=Convert.ToString(grid.CurrentRow.Cells["Putanja"].Value);if(!string.IsNullOrWhiteSpace(p)&&File.Exists(p))System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(p){UseShellExecute=true});else MessageBox.Show("Fajl nije pronađen na sačuvanoj lokaciji.","Dokument",MessageBoxButtons.OK,MessageBoxIcon.Warning);
+    private void OpenFile(object? s,EventArgs e){if(grid.CurrentRow==null)return;var p=Convert.ToString(grid.CurrentRow.Cells["Putanja"].Value);if(!string.IsNullOrWhiteSpace(p)&&File.Exists(p))Services.FileStorageService.OpenFile(p);else MessageBox.Show("Fajl nije pronađen na sačuvanoj lokaciji.","Dokument",MessageBoxButtons.OK,MessageBoxIcon.Warning);
     }
     private void AddVersion(object? s,EventArgs e){long id=Ui.SelectedId(grid);if(id==0)return;using OpenFileDialog d=new(){Title="Izaberite novu verziju dokumenta",Filter="Svi fajlovi|*.*"};if(d.ShowDialog()!=DialogResult.OK)return;var existing=Database.Query("SELECT title,file_path FROM documents WHERE id=$id",new SqliteParameter("$id",id));if(existing.Rows.Count==0)return;string path=CopyToStorage(d.FileName,id);int no=Convert.ToInt32(Database.Scalar("SELECT COALESCE(MAX(version_no),0)+1 FROM document_versions WHERE document_id=$id",new SqliteParameter("$id",id))??1);Database.Execute("INSERT INTO document_versions(document_id,version_no,file_name,file_path,created_by,created_at,notes) VALUES($d,$v,$n,$p,$u,datetime('now','localtime'),'Nova verzija')",new SqliteParameter("$d",id),new SqliteParameter("$v",no),new SqliteParameter("$n",Path.GetFileName(d.FileName)),new SqliteParameter("$p",path),new SqliteParameter("$u",Session.UserName));Database.Execute("UPDATE documents SET file_path=$p WHERE id=$id",new SqliteParameter("$p",path),new SqliteParameter("$id",id));Database.Audit("Nova verzija","Document",id,$"Verzija {no}: {Path.GetFileName(d.FileName)}");LoadData();}
     private static string CopyToStorage(string source,long id){
@@ -51,7 +51,7 @@ public sealed class DocumentVersionsForm:Form{
         grid.DataSource=Database.Query("SELECT id,version_no AS Verzija,file_name AS Fajl,created_by AS Korisnik,created_at AS Datum,notes AS Napomena,file_path AS Putanja FROM document_versions WHERE document_id=$id ORDER BY version_no DESC",new SqliteParameter("$id",documentId));
         Ui.HideId(grid);if(grid.Columns.Contains("Putanja"))grid.Columns["Putanja"]!.Visible=false;
     }
-    private void Open(object? s,EventArgs e){if(grid.CurrentRow==null)return;string p=Convert.ToString(grid.CurrentRow.Cells["Putanja"].Value)!;if(File.Exists(p))System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(p){UseShellExecute=true});}
+    private void Open(object? s,EventArgs e){if(grid.CurrentRow==null)return;string p=Convert.ToString(grid.CurrentRow.Cells["Putanja"].Value)!;if(File.Exists(p))Services.FileStorageService.OpenFile(p);}
     private void Restore(object? s,EventArgs e){
         if(grid.CurrentRow==null)return;string p=Convert.ToString(grid.CurrentRow.Cells["Putanja"].Value)!;
         Database.Execute("UPDATE documents SET file_path=$p WHERE id=$id",new SqliteParameter("$p",p),new SqliteParameter("$id",documentId));Database.Audit("Vraćanje verzije","Document",documentId,$"Verzija {grid.CurrentRow.Cells["Verzija"].Value}");MessageBox.Show("Izabrana verzija je postavljena kao aktuelna.");

@@ -146,7 +146,7 @@ public sealed class WorkOrderForm : Form
     {
         long aid=Ui.SelectedId(attachments);if(aid==0)return;
         var p=Database.Scalar("SELECT file_path FROM service_request_attachments WHERE id=$id",new Microsoft.Data.Sqlite.SqliteParameter("$id",aid))?.ToString();
-        if(!string.IsNullOrWhiteSpace(p)&&File.Exists(p))System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(p){UseShellExecute=true});
+        if(!string.IsNullOrWhiteSpace(p)&&File.Exists(p))Services.FileStorageService.OpenFile(p);
     }
     private void DeleteAttachment(object? s,EventArgs e)
     {

@@ -19,6 +19,7 @@ public static class FileStorageService
     public static void OpenFile(string path)
     {
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) { MessageBox.Show("Dokument nije pronađen.", "eZajednica", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        // Mono na Linuksu ne predaje fajl desktopu kroz UseShellExecute, pa se otvara preko xdg-open.
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false } : new ProcessStartInfo(path) { UseShellExecute = true });
     }
 }
