@@ -26,7 +26,7 @@ public class MainViewsTests : TestBase
     public void SearchWithoutHitsLeavesTheViewWorking_AndResultsOpenCentarZgradaOnTheirRows()
     {
         var main = new MainForm(); main.Show();
-        var header = (TextBox)typeof(MainForm).GetField("globalSearch", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(main)!;
+        var header = (TextBox)Private(main, "globalSearch")!;
         DataGridView Search(string q) { header.Text = q; Press(header, Keys.Enter); Application.DoEvents(); return Find<DataGridView>(Find<GlobalSearchView>(main)); }
         var results = Search("nemaovoga123");
         Assert.Equal(0, results.Rows.Count);

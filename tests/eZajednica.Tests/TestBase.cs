@@ -86,7 +86,7 @@ public abstract class TestBase : IDisposable
     /// <summary>Mono's MessageBox draws its message itself and keeps it in a private field.</summary>
     static string MessageText(Form f) => Convert.ToString(Private(f, "msgbox_text")) ?? "";
 
-    static object? Private(object? o, string field) => o?.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(o);
+    protected static object? Private(object? o, string field) => o?.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(o);
 
     /// <summary>All visible text in a control tree (labels, boxes, grids' headers).</summary>
     protected static string AllText(Control c) => c.Text + " " + string.Join(" ", c.Controls.Cast<Control>().Select(AllText));
