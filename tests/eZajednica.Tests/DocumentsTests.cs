@@ -40,6 +40,13 @@ public class DocumentsTests : TestBase
         });
         Assert.Equal(stored, CurrentFile(id));
         Assert.Equal(stored, grid.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToInt64(r.Cells["id"].Value) == id).Cells["Putanja"].Value);
+
+        // Another file chosen while editing the document is a new version too.
+        string third = NewFile("ugovor-2027.pdf", "treća");
+        Pick(grid, id);
+        WithDialogs(() => ButtonNamed(v, "Izmeni").PerformClick(), f => { WithDialogs(() => ButtonNamed(f, "Izaberi fajl").PerformClick(), d => PickFile(d, third)); ButtonNamed(f, "Sačuvaj").PerformClick(); });
+        Assert.Equal("treća", File.ReadAllText(CurrentFile(id)));
+        Assert.Equal($"3|ugovor-2027.pdf|{CurrentFile(id)}", Database.Scalar("SELECT version_no||'|'||file_name||'|'||file_path FROM document_versions WHERE document_id=$id AND version_no=3", new SqliteParameter("$id", id)));
     }
 
     [Fact]

@@ -64,26 +64,35 @@ public class FinanceTests : TestBase
         ButtonNamed(panel, "Prikaži obračun").PerformClick();
         Assert.StartsWith("Moguće duplo zaduženje", Dialogs(() => ButtonNamed(panel, "Proknjiži zaduženja").PerformClick(), "No"));
         Assert.Equal(4L, Id("SELECT COUNT(*) FROM charges WHERE category='Redovno održavanje'"));
+
+        // A preview of one building is not posted for another chosen after it.
+        combos.First(c => c.DisplayMember == "name" && c.Items.Count == 3).SelectedValue = 2L;
+        Assert.Equal(": Prvo prikažite obračun.", Dialogs(() => ButtonNamed(panel, "Proknjiži zaduženja").PerformClick()));
+        Assert.Equal(4L, Id("SELECT COUNT(*) FROM charges WHERE category='Redovno održavanje'"));
     }
 
     [Fact]
     public void BankImportMatchesByReferenceThenUnitNumberAndWritesTickedMatchedRows()
     {
         long stan2 = Id("SELECT id FROM units WHERE building_id=1 AND number='Stan 2'");
+        long stan7 = Database.Execute("INSERT INTO units(building_id,number,type) VALUES(2,'Stan 7','Stan')");
         Database.Execute("INSERT INTO charges(building_id,unit_id,charge_date,category,description,amount,reference_no) VALUES(1,$u,date('now'),'REDOVNO','Test',1500,'1-2-202612')", new SqliteParameter("$u", stan2));
         var semicolon = Path.Combine(DataHome, "izvod1.csv");
-        File.WriteAllLines(semicolon, ["Datum;Uplatilac;Opis;Iznos;PozivNaBroj", "2026-12-15;Ana;Uplata za Stan 1;1.500,00;1-2-202612", "2026-12-16;Ivana;Lokal 1 decembar;800,00;", "2026-12-16;Niko;Nepoznato;100,00;", "2026-12-17;Marko;Garaža 1;50,00;"]);
+        // A quoted text may hold the delimiter; the decimal separator is the last of ',' and '.'; "Garaža 1" is in every building.
+        File.WriteAllLines(semicolon, ["Datum;Uplatilac;Opis;Iznos;PozivNaBroj", "2026-12-15;Ana;Uplata za Stan 1;1.500,00;1-2-202612", "05.12.2026;Ivana;\"Stan 7; decembar\";\"1,234.50\";", "2026-12-16;Niko;Nepoznato;100,00;", "2026-12-17;Marko;Garaža 1;50,00;", "2026-12-17;Jovan;Stan 7;n/a;"]);
         var panel = Tab("BankImportPanel");
         var grid = Find<DataGridView>(panel);
         Dialogs(() => ButtonNamed(panel, "Učitaj CSV").PerformClick(), path: semicolon);
         ButtonNamed(panel, "Automatski poveži").PerformClick();
         Assert.Equal(stan2, (long)grid.Rows[0].Cells["unit_id"].Value); // the reference wins over "Stan 1" in the text
-        Assert.Equal("Lokal 1", Convert.ToString(Database.Scalar("SELECT number FROM units WHERE id=$u", new SqliteParameter("$u", grid.Rows[1].Cells["unit_id"].Value))));
-        Assert.Equal(0L, (long)grid.Rows[2].Cells["unit_id"].Value);
-        grid.Rows[3].Cells["Uvezi"].Value = false;
+        Assert.Equal(new[] { stan7, 0L, 0L, stan7 }, grid.Rows.Cast<DataGridViewRow>().Skip(1).Select(r => (long)r.Cells["unit_id"].Value));
+        Assert.Equal(new[] { true, true, true, true, false }, grid.Rows.Cast<DataGridViewRow>().Select(r => (bool)r.Cells["Uvezi"].Value)); // an unreadable amount is not ticked
+        var culture = Thread.CurrentThread.CurrentCulture; Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("sr-Latn-RS");
+        try { Assert.Equal("5.12.2026.", grid.Rows[1].Cells["Datum"].FormattedValue); } // a day-first date is shown as written
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
         Dialogs(() => ButtonNamed(panel, "Uvezi označene").PerformClick());
-        Assert.Equal("1500.0/Ana|800.0/Ivana", Convert.ToString(Database.Scalar("SELECT group_concat(amount||'/'||payer,'|') FROM (SELECT * FROM payments WHERE bank_statement_no='izvod1.csv' ORDER BY id)")));
-        Assert.Equal("4/2", Convert.ToString(Database.Scalar("SELECT row_count||'/'||matched_count FROM bank_imports WHERE file_name='izvod1.csv'")));
+        Assert.Equal("1500.0/Ana|1234.5/Ivana", Convert.ToString(Database.Scalar("SELECT group_concat(amount||'/'||payer,'|') FROM (SELECT * FROM payments WHERE bank_statement_no='izvod1.csv' ORDER BY id)")));
+        Assert.Equal("5/2", Convert.ToString(Database.Scalar("SELECT row_count||'/'||matched_count FROM bank_imports WHERE file_name='izvod1.csv'")));
 
         var comma = Path.Combine(DataHome, "izvod2.csv");
         File.WriteAllLines(comma, ["Datum,Uplatilac,Opis,Iznos,PozivNaBroj", "2026-12-18,Pera,Uplata,1500.50,1-2-202612"]);

@@ -20,6 +20,13 @@ public class IpsTests : TestBase
         var png = Path.Combine(DataHome, "ips.png");
         Dialogs(ButtonNamed(view, "Sačuvaj PNG").PerformClick, path: png);
         Assert.Equal(IpsService.GeneratePng(payload, 12), File.ReadAllBytes(png)); // the image shown above
+
+        ChooseCharge(view, Unit("Stan 2"), "INVEST"); // another charge: its own QR is saved, not the one generated before
+        var png2 = Path.Combine(DataHome, "ips2.png");
+        Dialogs(ButtonNamed(view, "Sačuvaj PNG").PerformClick, path: png2);
+        var second = Find<TextBox>(view, t => t.Multiline).Text;
+        Assert.EndsWith("|RO:97972", second);
+        Assert.Equal(IpsService.GeneratePng(second, 12), File.ReadAllBytes(png2));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using eZajednica.Data;
 using eZajednica.Forms;
 using eZajednica.Licensing;
+using eZajednica.Services;
 using Xunit;
 
 namespace eZajednica.Tests;
@@ -50,6 +51,8 @@ public class LicenseAndLoginTests : TestBase
     public void LoginAcceptsAnActiveUserWithItsPasswordOnly()
     {
         Database.Execute("INSERT INTO users(username,password_hash,full_name,role,is_active) VALUES('pera','pera123','Pera Perić','Asistent',0)");
+        DatabaseSafetyService.InitializeSafely(); // the next start keeps only hashes, the built-in admin's too
+        Assert.Equal(0L, Id("SELECT COUNT(*) FROM users WHERE password_hash IN ('admin123','pera123')"));
         Session.UserName = Session.FullName = Session.Role = "";
         var login = new LoginForm(); login.Show();
         List<string> LogIn(string user, string password) { var boxes = All<TextBox>(login).ToList(); boxes[0].Text = user; boxes[1].Text = password; return WithDialogs(() => ButtonNamed(login, "Prijava").PerformClick()); }

@@ -28,7 +28,7 @@ public class MainViewsTests : TestBase
         var main = new MainForm(); main.Show();
         var header = (TextBox)Private(main, "globalSearch")!;
         DataGridView Search(string q) { header.Text = q; Press(header, Keys.Enter); Application.DoEvents(); return Find<DataGridView>(Find<GlobalSearchView>(main)); }
-        var results = Search("nemaovoga123");
+        var results = Search("nemaovoga123"); var searchView = Find<GlobalSearchView>(main);
         Assert.Equal(0, results.Rows.Count);
         Find<TextBox>(Find<GlobalSearchView>(main)).Text = "Ribnikar"; ButtonNamed(main, "Pretraži").PerformClick();
         Assert.Equal(5, results.Rows.Count); Assert.False(results.Columns["entity"]!.Visible);
@@ -44,6 +44,17 @@ public class MainViewsTests : TestBase
             Assert.Equal(current, grids[grid].CurrentRow!.Cells[column].Value);
             Assert.True(grids[grid].CurrentRow!.Displayed);
         }
+        Assert.True(searchView.IsDisposed); // a view that was left is released
+    }
+
+    [Fact]
+    public void GridShowsAnAmountWrittenInTheLocalCultureAtItsValue()
+    {
+        var table = new System.Data.DataTable(); table.Columns.Add("Iznos"); table.Rows.Add("1234,50");
+        var grid = Show(Ui.Grid()); grid.DataSource = table;
+        var culture = Thread.CurrentThread.CurrentCulture; Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("sr-Latn-RS");
+        try { Assert.Equal("1.234,50", grid.Rows[0].Cells["Iznos"].FormattedValue); }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
     }
 
     [Fact]

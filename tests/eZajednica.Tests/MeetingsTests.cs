@@ -63,6 +63,27 @@ public class MeetingsTests : TestBase
     }
 
     [Fact]
+    public void NewMeeting_StaysOpenWhileAttendeesAreAdded_AndQuorumStopsAt100()
+    {
+        var open = new List<bool>();
+        using var form = new MeetingWorkspaceForm();
+        WithDialogs(() => form.ShowDialog(), w =>
+        {
+            Field<SearchLookup>(w, "Stambena zajednica *").SelectedId = 1; Field<TextBox>(w, "Naslov *").Text = "Skupština sa punomoćjima";
+            Tab(w, 1);
+            AddAttendee(w, "Marko Marković", 60, true); open.Add(w.DialogResult == DialogResult.None); // a result ends the modal window
+            AddAttendee(w, "Ana Jovanović", 50, true); open.Add(w.DialogResult == DialogResult.None);
+            w.Close();
+        });
+        Assert.Equal(new[] { true, true }, open);
+        long id = Id("SELECT id FROM meetings WHERE title='Skupština sa punomoćjima'");
+        Assert.Equal(100.0, Quorum(id));
+        Database.Execute("UPDATE meetings SET quorum_present=110 WHERE id=$id", new SqliteParameter("$id", id)); // stored so by an earlier version
+        using var old = new MeetingForm(id);
+        Assert.Equal(100m, Field<NumericUpDown>(old, "Prisutan kvorum %").Value);
+    }
+
+    [Fact]
     public void Decision_ResultFollowsYesVotesAgainstTheRequiredMajority()
     {
         long id = Id("SELECT id FROM meetings WHERE status='Održana'");

@@ -26,6 +26,19 @@ public class StartTests : TestBase
     }
 
     [Fact]
+    public void ASmallRealDatasetIsNotReplacedByDemoData()
+    {
+        using (var cn = new SqliteConnection("Data Source=" + Database.DbPath + ";Pooling=False"))
+        {
+            cn.Open(); // a database of an earlier version: no demo flag, one building with two units of its own
+            using var cmd = new SqliteCommand("DELETE FROM system_settings WHERE key='demo_pack_v629'; DELETE FROM units WHERE id NOT IN (1,2); DELETE FROM buildings WHERE id<>1; UPDATE buildings SET name='Moja zgrada' WHERE id=1", cn);
+            cmd.ExecuteNonQuery();
+        }
+        DatabaseSafetyService.InitializeSafely();
+        Assert.Equal("Moja zgrada|2", Database.Scalar("SELECT group_concat(name)||'|'||(SELECT COUNT(*) FROM units) FROM buildings"));
+    }
+
+    [Fact]
     public void OlderUserVersionGetsPreMigrationBackupFirst()
     {
         Database.Execute("PRAGMA user_version=0");

@@ -8,7 +8,11 @@ namespace eZajednica.Tests;
 
 public class UsersAndSettingsTests : TestBase
 {
-    static string User(string name) => Convert.ToString(Database.Scalar("SELECT password_hash||'|'||full_name||'|'||is_active FROM users WHERE username=$u", new Microsoft.Data.Sqlite.SqliteParameter("$u", name)))!;
+    static string User(string name)
+    {
+        var r = Database.Query("SELECT password_hash,full_name,is_active FROM users WHERE username=$u", new Microsoft.Data.Sqlite.SqliteParameter("$u", name)).Rows[0];
+        return $"{(Database.VerifyPassword("tajna123", (string)r[0]) ? "heš(tajna123)" : r[0])}|{r[1]}|{r[2]}"; // stored as a hash, never as typed
+    }
 
     [Fact]
     public void NewUserNeedsAllFieldsEditKeepsPasswordAndToggleDeactivates()
@@ -29,14 +33,14 @@ public class UsersAndSettingsTests : TestBase
         Assert.Contains("Popunite obavezna polja.", Assert.Single(Fill("Novi korisnik", "Pera Perić", "")));
         Assert.Contains("Popunite obavezna polja.", Assert.Single(Fill("Novi korisnik", " ", "tajna123")));
         Assert.Empty(Fill("Novi korisnik", "Pera Perić", "tajna123"));
-        Assert.Equal("tajna123|Pera Perić|1", User("pera"));
+        Assert.Equal("heš(tajna123)|Pera Perić|1", User("pera"));
 
         bool Pera(DataGridViewRow r) => (string)r.Cells["Korisničko ime"].Value == "pera";
         Pick(grid, Pera);
         Assert.Empty(Fill("Izmeni", "Petar Perić", ""));
-        Assert.Equal("tajna123|Petar Perić|1", User("pera"));
+        Assert.Equal("heš(tajna123)|Petar Perić|1", User("pera"));
         Pick(grid, Pera); ButtonNamed(view, "Aktivan/Neaktivan").PerformClick();
-        Assert.Equal("tajna123|Petar Perić|0", User("pera"));
+        Assert.Equal("heš(tajna123)|Petar Perić|0", User("pera"));
         Assert.Equal("Ne", grid.Rows.Cast<DataGridViewRow>().First(Pera).Cells["Aktivan"].Value);
     }
 

@@ -74,6 +74,28 @@ public class WorkOrdersTests : TestBase
     }
 
     [Fact]
+    public void NewWorkOrder_StaysOpenForAnAttachment_AndAClosedOneKeepsItsClosingDate()
+    {
+        var source = NewFile("kvar.pdf", "zapisnik");
+        bool open = false;
+        using var form = new WorkOrderForm();
+        WithDialogs(() => form.ShowDialog(), f =>
+        {
+            Field<SearchLookup>(f, "Stambena zajednica *").SelectedId = 1; Field<TextBox>(f, "Naslov *").Text = "Pukla cev";
+            Tab(f, 2); WithDialogs(() => ButtonNamed(f, "Dodaj prilog").PerformClick(), d => PickFile(d, source));
+            open = f.DialogResult == DialogResult.None; f.Close(); // a result ends the modal window
+        });
+        Assert.True(open);
+        Assert.Equal(1L, Id("SELECT COUNT(*) FROM service_request_attachments a JOIN service_requests s ON s.id=a.service_request_id WHERE s.title='Pukla cev'"));
+
+        long closed = Id("SELECT id FROM service_requests WHERE status='Završeno'");
+        Database.Execute("UPDATE service_requests SET closed_at='2026-01-05' WHERE id=$id", new SqliteParameter("$id", closed));
+        using var edit = new WorkOrderForm(closed);
+        WithDialogs(() => edit.ShowDialog(), f => { Field<TextBox>(f, "Naslov *").Text = "Ne radi svetlo u holu"; ButtonNamed(f, "Sačuvaj").PerformClick(); });
+        Assert.Equal("Ne radi svetlo u holu|2026-01-05", Value("SELECT title||'|'||closed_at FROM service_requests WHERE id=$id", closed));
+    }
+
+    [Fact]
     public void Note_TypedIntoThePrompt_LandsInHistory_ACancelledPromptAddsNone()
     {
         long id = Id("SELECT id FROM service_requests WHERE status='U radu'");

@@ -210,7 +210,7 @@ public sealed class ContractRegistryForm : Form
         var path = file.Text;
         if (!string.IsNullOrWhiteSpace(path) && File.Exists(path) && !path.StartsWith(FileStorageService.Root, StringComparison.OrdinalIgnoreCase)) path = FileStorageService.CopyIntoStorage(path, "Contracts", savedId);
         Database.Execute("UPDATE contracts SET file_path=$p WHERE id=$id", new SqliteParameter("$p", path), new SqliteParameter("$id", savedId));
-        if (!string.IsNullOrWhiteSpace(path))
+        if (!string.IsNullOrWhiteSpace(path) && Convert.ToInt64(Database.Scalar("SELECT COUNT(*) FROM contract_attachments WHERE contract_id=$id AND file_path=$p", new SqliteParameter("$id", savedId), new SqliteParameter("$p", path))) == 0)
         {
             var ver = Convert.ToInt32(Database.Scalar("SELECT COALESCE(MAX(version_no),0)+1 FROM contract_attachments WHERE contract_id=$id", new SqliteParameter("$id", savedId)));
             Database.Execute("INSERT INTO contract_attachments(contract_id,file_name,file_path,attachment_type,version_no) VALUES($id,$n,$p,$t,$v)", new SqliteParameter("$id", savedId), new SqliteParameter("$n", Path.GetFileName(path)), new SqliteParameter("$p", path), new SqliteParameter("$t", parentId > 0 ? "Aneks" : "Ugovor"), new SqliteParameter("$v", ver));

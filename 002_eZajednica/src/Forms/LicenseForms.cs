@@ -16,8 +16,8 @@ public sealed class LoginForm : Form
     }
     private void Login()
     {
-        var dt = Database.Query("SELECT username,full_name,role FROM users WHERE username=$u AND password_hash=$p AND is_active=1", new SqliteParameter("$u", username.Text.Trim()), new SqliteParameter("$p", password.Text));
-        if (dt.Rows.Count == 0) { MessageBox.Show(this, "Pogrešno korisničko ime ili lozinka, ili je korisnik neaktivan.", "Prijava", MessageBoxButtons.OK, MessageBoxIcon.Warning); password.Clear(); return; }
+        var dt = Database.Query("SELECT username,full_name,role,password_hash FROM users WHERE username=$u AND is_active=1", new SqliteParameter("$u", username.Text.Trim()));
+        if (dt.Rows.Count == 0 || !Database.VerifyPassword(password.Text, Convert.ToString(dt.Rows[0]["password_hash"]))) { MessageBox.Show(this, "Pogrešno korisničko ime ili lozinka, ili je korisnik neaktivan.", "Prijava", MessageBoxButtons.OK, MessageBoxIcon.Warning); password.Clear(); return; }
         Session.UserName = dt.Rows[0]["username"].ToString()!; Session.FullName = dt.Rows[0]["full_name"].ToString()!; Session.Role = dt.Rows[0]["role"].ToString()!;
         var main = new MainForm(); main.FormClosed += (_, _) => Close(); Hide(); main.Show();
     }

@@ -126,14 +126,14 @@ GROUP BY COALESCE(e.label,'Bez ulaza') ORDER BY Ulaz",new SqliteParameter("$b",b
   if(currentData.Columns.Count==0){MessageBox.Show("Nema podataka za izvoz.");return;}
   using SaveFileDialog dialog=new(){Filter="CSV datoteka|*.csv",FileName=SafeFileName(currentTitle)+"_"+DateTime.Now.ToString("yyyyMMdd")+".csv"};
   if(dialog.ShowDialog()!=DialogResult.OK)return;
-  using StreamWriter writer=new(dialog.FileName,false,new System.Text.UTF8Encoding(true));
+  try{using(StreamWriter writer=new(dialog.FileName,false,new System.Text.UTF8Encoding(true))){
   writer.WriteLine(EscapeCsv(currentTitle));
   writer.WriteLine(EscapeCsv(currentSubtitle));
   writer.WriteLine();
   DataColumn[] columns=currentData.Columns.Cast<DataColumn>().Where(c=>!string.Equals(c.ColumnName,"id",StringComparison.OrdinalIgnoreCase)).ToArray();
   writer.WriteLine(string.Join(";",columns.Select(c=>EscapeCsv(c.ColumnName))));
-  foreach(DataRow row in currentData.Rows)writer.WriteLine(string.Join(";",columns.Select(c=>EscapeCsv(FormatValue(row[c],c.ColumnName)))));
-  MessageBox.Show("CSV izveštaj je sačuvan.");
+  foreach(DataRow row in currentData.Rows)writer.WriteLine(string.Join(";",columns.Select(c=>EscapeCsv(FormatValue(row[c],c.ColumnName)))));}
+  MessageBox.Show("CSV izveštaj je sačuvan.");}catch(Exception ex){Ui.Error(ex);}
  }
  private void PrintReport(){
   if(currentData.Columns.Count==0||currentData.Rows.Count==0){MessageBox.Show("Nema podataka za štampu.");return;}

@@ -100,10 +100,10 @@ public sealed class WorkOrderForm : Form
         }
         else
         {
-            Database.Execute("UPDATE service_requests SET building_id=$b,reported_at=$r,category=$c,priority=$p,status=$s,title=$t,description=$d,reported_by=$rb,assigned_to=$a,due_date=$due,resolution=$res,cost=$cost,closed_at=$closed WHERE id="+id,p);
+            Database.Execute("UPDATE service_requests SET building_id=$b,reported_at=$r,category=$c,priority=$p,status=$s,title=$t,description=$d,reported_by=$rb,assigned_to=$a,due_date=$due,resolution=$res,cost=$cost,closed_at=CASE WHEN $closed IS NULL THEN NULL ELSE COALESCE(closed_at,$closed) END WHERE id="+id,p);
             if(oldStatus!=status.Text) AddHistoryRow(status.Text,"Promena statusa: "+oldStatus+" → "+status.Text);
         }
-        Database.Audit("SAVE","ServiceRequest",id,title.Text); DialogResult=DialogResult.OK; LoadChildren();
+        Database.Audit("SAVE","ServiceRequest",id,title.Text); if(s!=null)DialogResult=DialogResult.OK; LoadChildren();
     }
     private void LoadChildren()
     {
@@ -172,7 +172,7 @@ internal sealed class QuickStatusForm : Form
     }
     private void Save(object? s,EventArgs e)
     {
-        DatabaseExtensions.ExecuteBatch(("UPDATE service_requests SET status=$s,closed_at=CASE WHEN $s IN ('Završeno','Zatvoreno') THEN date('now') ELSE NULL END WHERE id=$id",new Microsoft.Data.Sqlite.SqliteParameter[]{new("$s",status.Text),new("$id",id)}),
+        DatabaseExtensions.ExecuteBatch(("UPDATE service_requests SET status=$s,closed_at=CASE WHEN $s IN ('Završeno','Zatvoreno') THEN COALESCE(closed_at,date('now')) ELSE NULL END WHERE id=$id",new Microsoft.Data.Sqlite.SqliteParameter[]{new("$s",status.Text),new("$id",id)}),
             ("INSERT INTO service_request_history(service_request_id,status,comment,user_name) VALUES($id,$s,$c,$u)",new Microsoft.Data.Sqlite.SqliteParameter[]{new("$id",id),new("$s",status.Text),new("$c",comment.Text.Trim()),new("$u",Session.UserName)}));
         DialogResult=DialogResult.OK;
     }

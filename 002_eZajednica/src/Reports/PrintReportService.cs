@@ -246,8 +246,9 @@ public static class PrintReportService
         private static System.Drawing.RectangleF Inset(System.Drawing.RectangleF rect, float horizontal, float vertical) =>
             new(rect.X + horizontal, rect.Y + vertical, Math.Max(1, rect.Width - horizontal * 2), Math.Max(1, rect.Height - vertical * 2));
 
+        private static readonly System.Drawing.StringFormat WrapFormat = new() { Trimming = System.Drawing.StringTrimming.EllipsisCharacter };
         private static float MeasureWrappedHeight(System.Drawing.Graphics g, string text, System.Drawing.Font font, float width) =>
-            g.MeasureString(text, font, new System.Drawing.SizeF(Math.Max(1, width), 1000), new System.Drawing.StringFormat { Trimming = System.Drawing.StringTrimming.EllipsisCharacter }).Height;
+            g.MeasureString(text, font, new System.Drawing.SizeF(Math.Max(1, width), 1000), WrapFormat).Height;
 
         private static bool IsNumericColumn(string name) =>
             name.Contains("Saldo", StringComparison.OrdinalIgnoreCase) || name.Contains("Zaduž", StringComparison.OrdinalIgnoreCase)

@@ -74,7 +74,7 @@ public static class DatabaseSafetyService
     {
         var safetyDir = Path.Combine(Database.DataDirectory, "Backups", "Safety");
         Directory.CreateDirectory(safetyDir);
-        var target = Path.Combine(safetyDir, $"eZajednica_{label}_{DateTime.Now:yyyyMMdd_HHmmss}.zip");
+        var target = Path.Combine(safetyDir, $"eZajednica_{label}_{DateTime.Now:yyyyMMdd_HHmmss_fff}.zip");
         var tempDb = Path.Combine(Path.GetTempPath(), "TorraNex", "eZajednica", Guid.NewGuid().ToString("N"), "ezajednica.db");
         Directory.CreateDirectory(Path.GetDirectoryName(tempDb)!);
         try

@@ -27,18 +27,17 @@ public static class SystemSettingsService
     private static byte[] Key()
         => SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserName + "|TorraNex-eZajednica"));
 
+    // Tajne štiti zaštita podataka operativnog sistema (DPAPI, tekući korisnik); ranije upisane vrednosti i dalje se čitaju.
+    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("TorraNex-eZajednica");
+
     private static string Encrypt(string text)
-    {
-        using var aes = Aes.Create(); aes.Key = Key(); aes.GenerateIV();
-        using var enc = aes.CreateEncryptor();
-        var data = Encoding.UTF8.GetBytes(text);
-        var cipher = enc.TransformFinalBlock(data, 0, data.Length);
-        return Convert.ToBase64String(aes.IV.Concat(cipher).ToArray());
-    }
+        => Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(text), Entropy, DataProtectionScope.CurrentUser));
 
     private static string Decrypt(string text)
     {
         var full = Convert.FromBase64String(text);
+        try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(full, Entropy, DataProtectionScope.CurrentUser)); }
+        catch (CryptographicException) { }
         using var aes = Aes.Create(); aes.Key = Key(); aes.IV = full.Take(16).ToArray();
         using var dec = aes.CreateDecryptor();
         var data = dec.TransformFinalBlock(full, 16, full.Length - 16);

@@ -51,11 +51,13 @@ internal static class Program
         catch (Exception ex)
         {
             // Vraćanje zamenjenih fajlova obrnutim redom; novi fajlovi iz paketa se brišu.
+            var restored = true;
             foreach (var (path, saved) in Enumerable.Reverse(replaced))
             {
-                try { File.Delete(path); if (saved != null) File.Move(saved, path); } catch { }
+                try { File.Delete(path); if (saved != null) File.Move(saved, path); } catch { restored = false; }
             }
-            MessageBox.Show("Ažuriranje nije uspelo:\n" + ex.Message + "\n\nPrethodna verzija programa je zadržana." +
+            MessageBox.Show("Ažuriranje nije uspelo:\n" + ex.Message + (restored ? "\n\nPrethodna verzija programa je zadržana."
+                : "\n\nPrethodna verzija nije u potpunosti vraćena; sačuvani fajlovi su u: " + work) +
                 (a is { DatabaseBackup.Length: > 0 } ? "\nRezervna kopija baze pre ažuriranja: " + a.DatabaseBackup : ""),
                 "eZajednica ažuriranje", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;

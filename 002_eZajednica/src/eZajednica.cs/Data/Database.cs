@@ -108,11 +108,33 @@ CREATE TRIGGER IF NOT EXISTS timeline_maintenance_insert AFTER INSERT ON mainten
         compat.CommandText = "UPDATE units SET payment_reference_code=CASE\n"
             + "WHEN UPPER(TRIM(number)) LIKE 'STAN %' THEN TRIM(SUBSTR(TRIM(number),6))"
             + "\nWHEN UPPER(TRIM(number)) LIKE 'LOKAL %' THEN TRIM(SUBSTR(TRIM(number),7))"
-            + "\nWHEN UPPER(TRIM(number)) LIKE 'GARAŽA %' OR UPPER(TRIM(number)) LIKE 'GARAZA %' THEN TRIM(SUBSTR(TRIM(number),8))"
+            + "\nWHEN UPPER(REPLACE(TRIM(number),'ž','Ž')) LIKE 'GARAŽA %' OR UPPER(TRIM(number)) LIKE 'GARAZA %' THEN TRIM(SUBSTR(TRIM(number),8))"
             + "\nWHEN UPPER(TRIM(number)) LIKE 'OSTAVA %' THEN TRIM(SUBSTR(TRIM(number),8))\n"
             + "ELSE TRIM(number) END\nWHERE COALESCE(TRIM(payment_reference_code),'')='' OR TRIM(payment_reference_code)=TRIM(number)";
         compat.ExecuteNonQuery();
         Seed(cn);
+        // Lozinke se čuvaju samo kao heš: zatečene otvorene lozinke (i početni admin) se heširaju pri pokretanju.
+        var plain = new List<(long Id, string Password)>();
+        using (var users = cn.CreateCommand()) { users.CommandText = "SELECT id,password_hash FROM users WHERE password_hash NOT LIKE 'pbkdf2$%'"; using var r = users.ExecuteReader(); while (r.Read()) plain.Add((r.GetInt64(0), r.GetString(1))); }
+        foreach (var (userId, password) in plain)
+        {
+            using var hash = cn.CreateCommand(); hash.CommandText = "UPDATE users SET password_hash=$h WHERE id=$id";
+            hash.Parameters.AddWithValue("$h", HashPassword(password)); hash.Parameters.AddWithValue("$id", userId); hash.ExecuteNonQuery();
+        }
+    }
+    public static string HashPassword(string password)
+    {
+        var salt = new byte[16]; using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(salt);
+        using var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt, 100000, System.Security.Cryptography.HashAlgorithmName.SHA256);
+        return $"pbkdf2$100000${Convert.ToBase64String(salt)}${Convert.ToBase64String(kdf.GetBytes(32))}";
+    }
+    public static bool VerifyPassword(string password, string? stored)
+    {
+        var parts = (stored ?? "").Split('$');
+        if (parts.Length != 4 || parts[0] != "pbkdf2" || !int.TryParse(parts[1], out var iterations)) return false;
+        using var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(password, Convert.FromBase64String(parts[2]), iterations, System.Security.Cryptography.HashAlgorithmName.SHA256);
+        var expected = Convert.FromBase64String(parts[3]); var actual = kdf.GetBytes(expected.Length);
+        return expected.Zip(actual, (x, y) => x ^ y).Aggregate(0, (acc, v) => acc | v) == 0;
     }
     private static void EnsureColumn(SqliteConnection cn, string table, string column, string definition)
     {
@@ -193,7 +215,7 @@ INSERT OR IGNORE INTO charge_categories(code,name,description,calculation_method
         existing.CommandText = """
             SELECT CASE
             WHEN EXISTS(SELECT 1 FROM system_settings WHERE key='demo_pack_v629' AND value='1') THEN 0
-            WHEN (SELECT COUNT(*) FROM buildings)<=3 AND (SELECT COUNT(*) FROM units)<=5 THEN 1
+            WHEN NOT EXISTS(SELECT 1 FROM buildings) AND NOT EXISTS(SELECT 1 FROM persons) AND NOT EXISTS(SELECT 1 FROM suppliers) THEN 1
             ELSE 0 END
             """;
         if (Convert.ToInt64(existing.ExecuteScalar() ?? 0L) != 1L) return;

@@ -102,6 +102,8 @@ sealed class BatchChargesPanel : UserControl
         category.DropDownStyle = ComboBoxStyle.DropDownList;
         category.SelectedIndexChanged += (_,_)=>ApplyCategoryDefaults();
         period.ValueChanged += (_,_)=>ApplyCategoryDefaults();
+        // Prikazani obračun važi samo za izabranu zgradu, period i kategoriju.
+        building.SelectedIndexChanged += (_,_)=>ClearPreview(); category.SelectedIndexChanged += (_,_)=>ClearPreview(); period.ValueChanged += (_,_)=>ClearPreview();
         var form = Ui.FormTable(); form.Dock=DockStyle.Top; form.Height=290;
         Ui.Row(form,"Stambena zajednica *",building);
         Ui.Row(form,"Period",period);
@@ -134,6 +136,7 @@ sealed class BatchChargesPanel : UserControl
         due.Value=new DateTime(period.Value.Year,period.Value.Month,day);
         string label=Convert.ToString(row["description"])!; description.Text=string.IsNullOrWhiteSpace(label)?Convert.ToString(row["name"])!:label;
     }
+    void ClearPreview() { previewData=null; preview.DataSource=null; total.Text=""; }
     void BuildPreview()
     {
         if (building.SelectedValue == null || category.SelectedValue == null) { MessageBox.Show("Izaberite zgradu i kategoriju."); return; }

@@ -11,10 +11,10 @@ public sealed class IpsPaymentsView:UserControl{
   var layout=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2};layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,55));layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,45));
   var right=new Panel{Dock=DockStyle.Fill,Padding=new(20)};right.Controls.Add(qr);right.Controls.Add(info);layout.Controls.Add(form,0,0);layout.Controls.Add(right,1,0);
   Controls.Add(layout);Controls.Add(bar);Controls.Add(Ui.Title("IPS QR uplatnice"));
-  building.Bind(Database.Query("SELECT id,name||' • '||address display FROM buildings WHERE is_active=1 ORDER BY name"),"id","display");building.SelectionChanged+=(_,_)=>LoadUnits();unit.SelectionChanged+=(_,_)=>LoadCharges();LoadUnits();
+  building.Bind(Database.Query("SELECT id,name||' • '||address display FROM buildings WHERE is_active=1 ORDER BY name"),"id","display");building.SelectionChanged+=(_,_)=>LoadUnits();unit.SelectionChanged+=(_,_)=>LoadCharges();charge.SelectionChanged+=(_,_)=>current=null;LoadUnits();
  }
  void LoadUnits(){unit.Bind(Database.Query("SELECT id,number||' • '||type display FROM units WHERE building_id=$b ORDER BY number",new Microsoft.Data.Sqlite.SqliteParameter("$b",building.SelectedId)),"id","display");LoadCharges();}
- void LoadCharges(){charge.Bind(Database.Query("SELECT id,category||' • '||printf('%.2f',amount)||' RSD • '||charge_date display FROM charges WHERE unit_id=$u ORDER BY charge_date DESC",new Microsoft.Data.Sqlite.SqliteParameter("$u",unit.SelectedId)),"id","display");}
+ void LoadCharges(){current=null;charge.Bind(Database.Query("SELECT id,category||' • '||printf('%.2f',amount)||' RSD • '||charge_date display FROM charges WHERE unit_id=$u ORDER BY charge_date DESC",new Microsoft.Data.Sqlite.SqliteParameter("$u",unit.SelectedId)),"id","display");}
  void Generate(){
   var t=Database.Query("SELECT c.amount,c.reference_no,c.description,u.number,b.name,b.bank_account FROM charges c JOIN units u ON u.id=c.unit_id JOIN buildings b ON b.id=c.building_id WHERE c.id=$id",new Microsoft.Data.Sqlite.SqliteParameter("$id",charge.SelectedId));
   if(t.Rows.Count==0){MessageBox.Show("Izaberite zaduženje.");return;}var r=t.Rows[0];var account=SystemSettingsService.Get("payment_account",Convert.ToString(r["bank_account"])??"");var recipient=SystemSettingsService.Get("payment_recipient",Convert.ToString(r["name"])??"");

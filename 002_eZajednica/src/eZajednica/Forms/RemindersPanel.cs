@@ -42,9 +42,10 @@ internal sealed class RemindersPanel : UserControl
                     columns.Select(c =>
                         r[c]?.ToString()?.Replace(";", ",") ?? ""))));
 
-        File.WriteAllLines(
+        try { File.WriteAllLines(
             sfd.FileName,
             lines,
-            System.Text.Encoding.UTF8);
+            System.Text.Encoding.UTF8); }
+        catch (Exception ex) { Ui.Error(ex); }
     }
 }

@@ -45,10 +45,11 @@ public static class Ui
         return transparent;
     }
 
+    private static Icon? appIcon;
     public static Icon? LoadAppIcon()
     {
         var path = Path.Combine(AppContext.BaseDirectory, "Assets", "torranex.ico");
-        return File.Exists(path) ? new Icon(path) : null;
+        return appIcon ??= File.Exists(path) ? new Icon(path) : null;
     }
 
     public static void ApplyForm(Form f)
@@ -255,8 +256,8 @@ public static class Ui
         {
             DateTime date;
             bool ok = e.Value is DateTime dt ? (date = dt) == dt
-                : DateTime.TryParse(Convert.ToString(e.Value, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces, out date)
-                  || DateTime.TryParse(Convert.ToString(e.Value, culture), culture, System.Globalization.DateTimeStyles.AllowWhiteSpaces, out date);
+                : DateTime.TryParse(Convert.ToString(e.Value, culture), culture, System.Globalization.DateTimeStyles.AllowWhiteSpaces, out date)
+                  || DateTime.TryParse(Convert.ToString(e.Value, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces, out date);
             if (ok)
             {
                 e.Value = date.ToString("d", culture);
@@ -269,7 +270,7 @@ public static class Ui
         {
             decimal amount;
             if (e.Value is decimal d) amount = d;
-            else if (!decimal.TryParse(Convert.ToString(e.Value, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out amount)
+            else if (!decimal.TryParse(Convert.ToString(e.Value, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out amount)
                    && !decimal.TryParse(Convert.ToString(e.Value, culture), System.Globalization.NumberStyles.Any, culture, out amount)) return;
 
             e.Value = amount.ToString("N2", culture);

@@ -29,9 +29,9 @@ public class UserForm : Form
         if (string.IsNullOrWhiteSpace(username.Text) || string.IsNullOrWhiteSpace(name.Text) || (id == 0 && string.IsNullOrWhiteSpace(password.Text))) { MessageBox.Show("Popunite obavezna polja."); return; }
         try
         {
-            if (id == 0) Database.Execute("INSERT INTO users(username,password_hash,full_name,role,is_active) VALUES($u,$p,$n,$r,$a)", new SqliteParameter("$u", username.Text.Trim()), new SqliteParameter("$p", password.Text), new SqliteParameter("$n", name.Text.Trim()), new SqliteParameter("$r", role.Text), new SqliteParameter("$a", active.Checked ? 1 : 0));
+            if (id == 0) Database.Execute("INSERT INTO users(username,password_hash,full_name,role,is_active) VALUES($u,$p,$n,$r,$a)", new SqliteParameter("$u", username.Text.Trim()), new SqliteParameter("$p", Database.HashPassword(password.Text)), new SqliteParameter("$n", name.Text.Trim()), new SqliteParameter("$r", role.Text), new SqliteParameter("$a", active.Checked ? 1 : 0));
             else if (string.IsNullOrWhiteSpace(password.Text)) Database.Execute("UPDATE users SET username=$u,full_name=$n,role=$r,is_active=$a WHERE id=$id", new SqliteParameter("$u", username.Text.Trim()), new SqliteParameter("$n", name.Text.Trim()), new SqliteParameter("$r", role.Text), new SqliteParameter("$a", active.Checked ? 1 : 0), new SqliteParameter("$id", id));
-            else Database.Execute("UPDATE users SET username=$u,password_hash=$p,full_name=$n,role=$r,is_active=$a WHERE id=$id", new SqliteParameter("$u", username.Text.Trim()), new SqliteParameter("$p", password.Text), new SqliteParameter("$n", name.Text.Trim()), new SqliteParameter("$r", role.Text), new SqliteParameter("$a", active.Checked ? 1 : 0), new SqliteParameter("$id", id));
+            else Database.Execute("UPDATE users SET username=$u,password_hash=$p,full_name=$n,role=$r,is_active=$a WHERE id=$id", new SqliteParameter("$u", username.Text.Trim()), new SqliteParameter("$p", Database.HashPassword(password.Text)), new SqliteParameter("$n", name.Text.Trim()), new SqliteParameter("$r", role.Text), new SqliteParameter("$a", active.Checked ? 1 : 0), new SqliteParameter("$id", id));
             DialogResult = DialogResult.OK; Close();
         }
         catch (Exception ex) { Ui.Error(ex); }

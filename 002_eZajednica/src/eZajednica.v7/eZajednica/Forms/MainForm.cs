@@ -243,7 +243,9 @@ public partial class MainForm : Form
         }
         if (userLabel is not null) userLabel.Visible = !menuCollapsed;
         if (accountFooter is not null) accountFooter.Height = menuCollapsed ? 58 : compactHeight ? 66 : 72;
+        var oldTitleFont = pageTitle.Font;
         pageTitle.Font = new Font("Segoe UI", compactHeight ? 12.5f : 14f, FontStyle.Bold);
+        oldTitleFont.Dispose();
         AdjustMenuLayout();
     }
 
@@ -290,7 +292,10 @@ public partial class MainForm : Form
         currentFactory = factory;
         pageTitle.Text = title;
         host.SuspendLayout();
+        var previous = host.Controls.Cast<Control>().ToList();
         host.Controls.Clear();
+        // Uklonjeni prikaz se oslobađa tek kada se završi događaj koji je otvorio novi (npr. klik u rezultatima pretrage).
+        foreach (var old in previous) BeginInvoke(new Action(old.Dispose));
         var control = factory();
         control.Dock = DockStyle.Fill;
         host.Controls.Add(control);
