@@ -170,7 +170,7 @@ sealed class BatchChargesPanel : UserControl
         var statements = new System.Collections.Generic.List<(string Sql, SqliteParameter[] Parameters)>();
         foreach (DataRow row in previewData.Rows)
             statements.Add(("INSERT INTO charges(building_id,unit_id,charge_date,due_date,category,description,amount,status,reference_no) VALUES($b,$u,$d,$due,$c,$o,$a,'Otvoreno',$ref)", new[] { new SqliteParameter("$b", buildingId), new SqliteParameter("$u", row["unit_id"]), new SqliteParameter("$d", periodDate.ToString("yyyy-MM-dd")), new SqliteParameter("$due", due.Value.ToString("yyyy-MM-dd")), new SqliteParameter("$c", categoryName), new SqliteParameter("$o", description.Text.Trim()+" "+periodDate.ToString("MM/yyyy")), new SqliteParameter("$a", row["Iznos"]), new SqliteParameter("$ref", row["Poziv na broj"]) }));
-        try { DatabaseExtensions.ExecuteBatch(statements); Database.Audit("BATCH_INSERT", "Charge", null, $"{previewData.Rows.Count} zaduženja za {periodDate:MM/yyyy}; kategorija {categoryName}"); MessageBox.Show("Zaduženja su uspešno proknjižena. Pozivi na broj su generisani za posebne delove."); previewData = null; preview.DataSource = null; total.Text=""; }
+        try { DatabaseExtensions.ExecuteBatch(statements); Database.Audit("BATCH_INSERT", "Charge", null, $"{previewData.Rows.Count} zaduženja za {periodDate:MM/yyyy}; kategorija {categoryName}"); MessageBox.Show("Zaduženja su uspešno proknjižena. Pozivi na broj su generisani za posebne delove."); ClearPreview(); }
         catch (Exception ex) { Ui.Error(ex); }
     }
 }
