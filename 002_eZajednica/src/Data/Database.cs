@@ -164,8 +164,7 @@ CREATE TRIGGER IF NOT EXISTS timeline_maintenance_insert AFTER INSERT ON mainten
             Type type;
             try { type = r.GetFieldType(i); } catch { type = typeof(object); }
             if (type == typeof(DBNull)) type = typeof(object);
-            var column = new DataColumn(name, type) { AllowDBNull = true };
-            t.Columns.Add(column);
+            t.Columns.Add(new DataColumn(name, type) { AllowDBNull = true });
         }
 
         while (r.Read())

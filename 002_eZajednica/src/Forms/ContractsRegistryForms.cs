@@ -196,7 +196,7 @@ public sealed class ContractRegistryForm : Form
     {
         if (building.SelectedValue == null || string.IsNullOrWhiteSpace(title.Text)) { MessageBox.Show("Zgrada i naziv su obavezni."); return; }
         var old = id > 0 ? Convert.ToString(Database.Scalar("SELECT json_object('title',title,'number',contract_no,'from',start_date,'to',end_date,'amount',amount,'status',status) FROM contracts WHERE id=$id", new SqliteParameter("$id", id))) : "";
-        var supplierValue = Convert.ToInt64(supplier.SelectedValue ?? 0) == 0 ? (object)DBNull.Value : supplier.SelectedValue;
+        var supplierValue = Convert.ToInt64(supplier.SelectedValue ?? 0) == 0 ? DBNull.Value : supplier.SelectedValue;
         var p = new SqliteParameter[]
         {
             new("$b", building.SelectedValue!), new("$s", supplierValue), new("$t", title.Text.Trim()), new("$n", number.Text.Trim()),

@@ -55,7 +55,7 @@ public class MaintenanceForm : Form
     private void Save()
     {
         if (building.SelectedValue is null || string.IsNullOrWhiteSpace(title.Text)) { MessageBox.Show("Zgrada i naziv aktivnosti su obavezni."); return; }
-        if (last.Checked && !next.Checked) { var n = CalculateNext(last.Value); if (n is { } x) { next.Checked = true; next.Value = x; } }
+        if (last.Checked && !next.Checked) { if (CalculateNext(last.Value) is { } x) { next.Checked = true; next.Value = x; } }
         var p = new[] { new SqliteParameter("$b", building.SelectedValue), new SqliteParameter("$t", title.Text.Trim()), new("$c", category.Text), new("$f", frequency.Text),
             new("$l", last.Checked ? last.Value.ToString("yyyy-MM-dd") : DBNull.Value), new("$n", next.Checked ? next.Value.ToString("yyyy-MM-dd") : DBNull.Value),
             new("$s", Convert.ToInt64(supplier.SelectedValue ?? 0) == 0 ? DBNull.Value : supplier.SelectedValue), new("$ct", Convert.ToInt64(contract.SelectedValue ?? 0) == 0 ? DBNull.Value : contract.SelectedValue),

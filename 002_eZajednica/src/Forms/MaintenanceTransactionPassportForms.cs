@@ -49,8 +49,8 @@ namespace eZajednica.Forms
   {
    base.OnLayout(levent);
    if(adjusting||IsDisposed)return;
-   int rows=Controls.Cast<Control>().Where(c=>c.Visible).Select(c=>c.Bottom+c.Margin.Bottom).DefaultIfEmpty(34).Max()+Padding.Bottom;
-   int wanted=Math.Clamp(rows,46,180);
+   int needed=Controls.Cast<Control>().Where(c=>c.Visible).Select(c=>c.Bottom+c.Margin.Bottom).DefaultIfEmpty(34).Max()+Padding.Bottom;
+   int wanted=Math.Clamp(needed,46,180);
    if(Height!=wanted){adjusting=true;Height=wanted;adjusting=false;}
   }
  }

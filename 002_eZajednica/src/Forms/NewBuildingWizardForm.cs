@@ -103,8 +103,7 @@ public sealed class NewBuildingWizardForm : Form
         var row = CurrentRow(grid);
         if (row == null) { MessageBox.Show("Izaberite stavku."); return; }
         if (MessageBox.Show($"Da li želite da obrišete izabrani {item}?", "Potvrda", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-        var table = ((DataTable)grid.DataSource);
-        table.Rows.Remove(row);
+        ((DataTable)grid.DataSource).Rows.Remove(row);
     }
 
     private void EditEntrance(DataRow? row)

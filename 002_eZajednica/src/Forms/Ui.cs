@@ -89,17 +89,17 @@ public static class Ui
     {
         if (sender is not Form form) return;
         var owner = form.Owner;
-        var logicalScreen = (owner != null ? Screen.FromControl(owner) : Screen.FromControl(form)).WorkingArea;
+        var workingArea = (owner != null ? Screen.FromControl(owner) : Screen.FromControl(form)).WorkingArea;
 
-        int maxWidth = Math.Max(480, logicalScreen.Width - 40);
-        int maxHeight = Math.Max(360, logicalScreen.Height - 40);
+        int maxWidth = Math.Max(480, workingArea.Width - 40);
+        int maxHeight = Math.Max(360, workingArea.Height - 40);
         if (form.Width > maxWidth) form.Width = maxWidth;
         if (form.Height > maxHeight) form.Height = maxHeight;
         if (form.Width < Math.Min(480, maxWidth)) form.Width = Math.Min(480, maxWidth);
         if (form.Height < Math.Min(360, maxHeight)) form.Height = Math.Min(360, maxHeight);
 
-        form.Location = new Point(logicalScreen.Left + Math.Max(0, (logicalScreen.Width - form.Width) / 2),
-            logicalScreen.Top + Math.Max(0, (logicalScreen.Height - form.Height) / 2));
+        form.Location = new Point(workingArea.Left + Math.Max(0, (workingArea.Width - form.Width) / 2),
+            workingArea.Top + Math.Max(0, (workingArea.Height - form.Height) / 2));
         EnsureVisibleFields(form);
     }
 

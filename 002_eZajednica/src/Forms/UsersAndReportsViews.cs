@@ -37,8 +37,7 @@ void UpdateFilterVisibility()
  void RefreshData(){
   if(building.SelectedValue==null)return;
   try{
-    DataTable data=reportType.Text=="Po stanu"?BuildUnitReport():reportType.Text=="Po ulazu"?BuildEntranceReport():BuildBuildingReport();
-    currentData=data;
+    currentData=reportType.Text=="Po stanu"?BuildUnitReport():reportType.Text=="Po ulazu"?BuildEntranceReport():BuildBuildingReport();
     grid.DataSource=currentData;
     Ui.HideId(grid);
     UpdateSummary();
@@ -56,12 +55,12 @@ LEFT JOIN persons p ON p.id=o.person_id WHERE u.id=$id LIMIT 1",new SqliteParame
   var infoRow=info.Rows.Count>0?info.Rows[0]:null;
   string type=infoRow==null?"":Convert.ToString(infoRow["Tip"])!;
   string number=infoRow==null?"":Convert.ToString(infoRow["Oznaka"])!;
-  string building=infoRow==null?"":Convert.ToString(infoRow["Zgrada"])!;
+  string buildingName=infoRow==null?"":Convert.ToString(infoRow["Zgrada"])!;
   string address=infoRow==null?"":Convert.ToString(infoRow["Adresa"])!;
   string entranceName=infoRow==null?"":Convert.ToString(infoRow["Ulaz"])!;
   string owner=infoRow==null?"":Convert.ToString(infoRow["Vlasnik"])!;
   currentTitle="Analitička kartica – "+type+" "+number;
-  currentSubtitle=$"{building} • {address} • Ulaz: {entranceName} • Vlasnik: {owner} • {PeriodText()}";
+  currentSubtitle=$"{buildingName} • {address} • Ulaz: {entranceName} • Vlasnik: {owner} • {PeriodText()}";
   var period=PeriodParameters();
   DataTable result=Database.Query(@"SELECT id,Datum,Vrsta,Kategorija,Opis,[Poziv na broj],Zaduženje,Uplata FROM (
 SELECT c.id id,c.charge_date Datum,'Zaduženje' Vrsta,c.category Kategorija,c.description Opis,COALESCE(c.reference_no,'') [Poziv na broj],c.amount Zaduženje,0.0 Uplata,1 sort
@@ -82,10 +81,10 @@ FROM payments p WHERE p.unit_id=$id AND p.is_reversed=0 AND ($from='' OR p.payme
   DataTable entranceInfo=Database.Query("SELECT b.name Zgrada,b.address Adresa,e.label Ulaz FROM entrances e JOIN buildings b ON b.id=e.building_id WHERE e.id=$id",new SqliteParameter("$id",entranceId));
   var entranceRow=entranceInfo.Rows.Count>0?entranceInfo.Rows[0]:null;
   string entranceName=entranceRow==null?"":Convert.ToString(entranceRow["Ulaz"])!;
-  string building=entranceRow==null?"":Convert.ToString(entranceRow["Zgrada"])!;
+  string buildingName=entranceRow==null?"":Convert.ToString(entranceRow["Zgrada"])!;
   string address=entranceRow==null?"":Convert.ToString(entranceRow["Adresa"])!;
   currentTitle="Finansijski pregled ulaza "+entranceName;
-  currentSubtitle=$"{building} • {address} • {PeriodText()}";
+  currentSubtitle=$"{buildingName} • {address} • {PeriodText()}";
   var period=PeriodParameters();
   return Database.Query(@"SELECT u.id,u.number [Poseban deo],u.type Tip,COALESCE(p.full_name,'') Vlasnik,
 COALESCE((SELECT SUM(c.amount) FROM charges c WHERE c.unit_id=u.id AND ($from='' OR c.charge_date >= $from) AND ($to='' OR c.charge_date <= $to)),0) Zaduženo,

@@ -24,10 +24,10 @@ public static class PdfReportService
         Document.Create(doc => doc.Page(page =>
         {
             page.Margin(35); page.DefaultTextStyle(x => x.FontSize(10));
-            page.Header().Row(row2 =>
+            page.Header().Row(headerRow =>
             {
-                row2.RelativeItem().Column(c => { c.Item().Text("eZajednica").Bold().FontSize(20).FontColor(Colors.Blue.Darken3); c.Item().Text("TorraNex • sistem za upravljanje stambenim zajednicama").FontSize(8); });
-                row2.ConstantItem(180).AlignRight().Text($"OPOMENA\n{DateTime.Now:dd.MM.yyyy}").Bold();
+                headerRow.RelativeItem().Column(c => { c.Item().Text("eZajednica").Bold().FontSize(20).FontColor(Colors.Blue.Darken3); c.Item().Text("TorraNex • sistem za upravljanje stambenim zajednicama").FontSize(8); });
+                headerRow.ConstantItem(180).AlignRight().Text($"OPOMENA\n{DateTime.Now:dd.MM.yyyy}").Bold();
             });
             page.Content().PaddingVertical(20).Column(c =>
             {
@@ -105,10 +105,10 @@ public static class PdfReportService
         Document.Create(doc => doc.Page(page =>
         {
             page.Margin(30); page.DefaultTextStyle(x => x.FontSize(9));
-            page.Header().Row(row2 =>
+            page.Header().Row(headerRow =>
             {
-                row2.RelativeItem().Column(c => { c.Item().Text("eZajednica").Bold().FontSize(19).FontColor(Colors.Blue.Darken3); c.Item().Text("TorraNex • analitička kartica posebnog dela").FontSize(8); });
-                row2.ConstantItem(180).AlignRight().Text($"KARTICA\n{DateTime.Now:d}").Bold();
+                headerRow.RelativeItem().Column(c => { c.Item().Text("eZajednica").Bold().FontSize(19).FontColor(Colors.Blue.Darken3); c.Item().Text("TorraNex • analitička kartica posebnog dela").FontSize(8); });
+                headerRow.ConstantItem(180).AlignRight().Text($"KARTICA\n{DateTime.Now:d}").Bold();
             });
             page.Content().PaddingVertical(16).Column(c =>
             {

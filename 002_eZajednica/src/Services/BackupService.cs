@@ -24,11 +24,11 @@ public static class BackupService
                 source.Open();
                 using (var busy = source.CreateCommand()) { busy.CommandText = "PRAGMA busy_timeout=30000;"; busy.ExecuteNonQuery(); }
                 using (var checkpoint = source.CreateCommand()) { checkpoint.CommandText = "PRAGMA wal_checkpoint(PASSIVE);"; checkpoint.ExecuteNonQuery(); }
-                using var move = source.CreateCommand();
-                move.CommandText = "VACUUM INTO $backupPath;";
-                move.Parameters.AddWithValue("$backupPath", snapshotDb);
-                move.CommandTimeout = 60;
-                move.ExecuteNonQuery();
+                using var vacuum = source.CreateCommand();
+                vacuum.CommandText = "VACUUM INTO $backupPath;";
+                vacuum.Parameters.AddWithValue("$backupPath", snapshotDb);
+                vacuum.CommandTimeout = 60;
+                vacuum.ExecuteNonQuery();
             }
 
             if (!File.Exists(snapshotDb) || new FileInfo(snapshotDb).Length == 0)

@@ -40,7 +40,6 @@ public static class SystemSettingsService
         catch (CryptographicException) { }
         using var aes = Aes.Create(); aes.Key = Key(); aes.IV = full.Take(16).ToArray();
         using var dec = aes.CreateDecryptor();
-        var data = dec.TransformFinalBlock(full, 16, full.Length - 16);
-        return Encoding.UTF8.GetString(data);
+        return Encoding.UTF8.GetString(dec.TransformFinalBlock(full, 16, full.Length - 16));
     }
 }
