@@ -126,7 +126,7 @@ CREATE TRIGGER IF NOT EXISTS timeline_maintenance_insert AFTER INSERT ON mainten
     {
         var salt = new byte[16]; using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(salt);
         using var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt, 100000, System.Security.Cryptography.HashAlgorithmName.SHA256);
-        return $"pbkdf2$100000${Convert.ToBase64String(salt)}${Convert.ToBase64String(kdf.GetBytes(32))}";
+        return $"pbkdf2${kdf.IterationCount}${Convert.ToBase64String(salt)}${Convert.ToBase64String(kdf.GetBytes(32))}";
     }
     public static bool VerifyPassword(string password, string? stored)
     {
